@@ -5,7 +5,6 @@ using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using PeltaRio.MonoBehaviours;
 
 namespace PeltaRio
 {

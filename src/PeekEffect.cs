@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Sonigon;
 using System.Linq;
 using UnityEngine.UI;
 

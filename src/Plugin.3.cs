@@ -343,14 +343,14 @@ namespace PeltaRio
                 float gunDamage = NukeCombat.MagazineDamage(c.Data);
                 float damage = UltimateRules.RainDamage(gunDamage, c.IsRainingDeath);
                 float dot = RainDotProfile.Read(c.Data.weaponHandler.gun, c.Data.player);
-                RainBarrage.StartRain(c, r, seed, damage, dot);
+                RainBarrage.StartRain(c, r, seed, damage, dot, 0f);
                 Send(9, c.Data.player.playerID, c.State.CastSequence, r.xMin, r.xMax, r.yMin, r.yMax, seed, damage, dot, c.IsRainingDeath, PhotonNetwork.ServerTimestamp);
                 Sync(c); return;
             }
 
             Vector2 center = (Vector2)c.Data.transform.position;
             int blastSeed = c.Data.player.playerID * 31991 + c.State.CastSequence * 7919 + Epoch * 17;
-            NukeWorldEffect.Explode(c, center, c.BlastRadius, blastSeed);
+            NukeWorldEffect.Explode(c, center, c.BlastRadius, blastSeed, 0f);
             Send(3, c.Data.player.playerID, c.State.CastSequence, center.x, center.y, c.BlastRadius, blastSeed, PhotonNetwork.ServerTimestamp);
             if (c.IsSupernova) GiveStatus(c, 0f, c.Data.maxHealth, 8f);
             NukeCombat.Explode(c.Data, center, c.BlastRadius, c.DamageSnapshot * (c.IsSupernova ? 1.5f : 1f), c.IsSupernova);
@@ -717,7 +717,7 @@ namespace PeltaRio
             foreach (UltimateController c in UltimateController.All.ToArray()) if (c != null) c.Timed.Clear(c);
             PhotonNetwork.RemoveCallbackTarget(this);
             foreach (KeyValuePair<string, Func<IGameModeHandler, System.Collections.IEnumerator>> hook in hooks) GameModeManager.RemoveHook(hook.Key, hook.Value);
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             NukeWorldEffect.ClearAll(); RainBarrage.ClearAll(); RainCastEffect.ClearAll(); StrikeWorld.ClearAll(); if (Instance == this) Instance = null;
         }
     }

@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using PeltaRio.MonoBehaviours;
 
 namespace PeltaRio
 {

@@ -6,7 +6,6 @@ using Photon.Realtime;
 using ExitGames.Client.Photon;
 using UnboundLib;
 using UnboundLib.Cards;
-using PeltaRio.MonoBehaviours;
 using UnityEngine.UI;
 
 namespace PeltaRio

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
-using PeltaRio.Combat;
 
 namespace PeltaRio
 {

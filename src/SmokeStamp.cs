@@ -2,7 +2,6 @@ using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using PeltaRio.MonoBehaviours;
 using Photon.Pun;
 
 namespace PeltaRio

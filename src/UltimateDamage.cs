@@ -17,7 +17,7 @@ internal static class UltimateDamage {
     /// weapon's UltimateDamageOrigin component; the thorns marker is kept apart so reflected damage
     /// can be told from direct hits.
     /// </summary>
-    internal static GameObject Source(Player attacker, bool supernovaPrimary, bool reflection = false) {
+    internal static GameObject Source(Player attacker, bool supernovaPrimary = false, bool reflection = false) {
         UltimateController source = UltimateController.Get(attacker);
         if (reflection) {
             if (source.ReflectedDamageSource == null) {
