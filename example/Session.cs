@@ -211,7 +211,7 @@ namespace PeltaRio.Example
                     output.WriteLine("HUD: " + string.Join(" | ", row.GetComponentsInChildren<Text>().Select(t => t.text)));
             System.Reflection.Assembly mod = typeof(Plugin).Assembly;
             string[] effects = Resources.FindObjectsOfTypeAll<Canvas>()
-                .Where(c => c.isActiveAndEnabled && c.renderMode == RenderMode.WorldSpace
+                .Where(c => c.isActiveAndEnabled && c.renderMode == RenderMode.WorldSpace && c.GetComponent<HealthBar>() == null
                     && c.GetComponentsInChildren<MonoBehaviour>().Any(m => m.GetType().Assembly == mod))
                 .Select(c => c.gameObject.name).ToArray();
             output.WriteLine("effects: " + (effects.Length == 0 ? "none" : string.Join(", ", effects)));

@@ -336,10 +336,10 @@ public class PlayerJump : MonoBehaviour
     }
 }
 
-/// <summary>Stops a player's move at the first solid collider in the way (the map, not triggers).</summary>
+/// <summary>Stops a player's move at the first solid collider in the way (the map or a player, not triggers).</summary>
 public class PlayerCollision : MonoBehaviour
 {
-    public LayerMask mask = PlayerManager.GroundMask;
+    public LayerMask mask = PlayerManager.GroundMask | 1 << PlayerAssigner.PlayerLayer;
     private Vector2 lastPos;
     private int ignoreWallFrames;
     private CharacterData data;
