@@ -16,7 +16,18 @@ namespace PeltaRio.Tests
         internal readonly StringWriter Output = new StringWriter();
         internal readonly Session Session;
 
-        internal Game() { Session = new Session(Output, Folder); }
+        internal Game()
+        {
+            Session = new Session(Output, Folder);
+            UltimateSettings.Unlimited.Value = false;
+            UltimateSettings.UseMultiplier.Value = true;
+            UltimateSettings.Multiplier.Value = 1f;
+            UltimateSettings.Key.Value = KeyCode.Z;
+            Do("hook GameStart", "hook BattleStart");
+        }
+
+        /// <summary>A player's charge goes straight to full.</summary>
+        internal void Charge(int id) { C(id).State.Add(100f, 1f); }
 
         internal void Do(params string[] commands) { foreach (string c in commands) Session.Execute(c); }
 
