@@ -173,8 +173,38 @@ namespace PeltaRio.Example
                 case "status":
                     Status();
                     return true;
+                case "menu":
+                    Menu(w);
+                    return true;
+                case "config":
+                    output.Write(File.ReadAllText(Chainloader.PluginInfos[Plugin.Id].Config.ConfigFilePath));
+                    return true;
             }
             return false;
+        }
+
+        /// <summary>The mod's settings page: open it and list its items, or operate one of them.</summary>
+        private void Menu(string[] w)
+        {
+            string name = Unbound.Menus.First();
+            if (w.Length > 1 && w[1] == "close") { Unbound.CloseMenu(name); return; }
+            GameObject menu = Unbound.OpenMenu(name);
+            if (w.Length > 1)
+            {
+                if (w[1] == "slider") menu.GetComponentInChildren<Slider>().value = Num(w[2]);
+                else if (w[1] == "toggle") menu.GetComponentInChildren<Toggle>().isOn = w[2] == "on";
+                else if (w[1] == "button") menu.GetComponentInChildren<Button>().onClick.Invoke();
+                else throw new CommandError("menu slider V, menu toggle on|off, menu button or menu close");
+            }
+            output.WriteLine("menu " + name);
+            for (int i = 0; i < menu.transform.childCount; i++)
+            {
+                GameObject item = menu.transform.GetChild(i).gameObject;
+                string label = item.GetComponentInChildren<TMPro.TextMeshProUGUI>().text.Replace("\n", " / ");
+                Slider slider = item.GetComponent<Slider>();
+                Toggle toggle = item.GetComponent<Toggle>();
+                output.WriteLine("  " + (slider != null ? "[slider " + F(slider.value) + "] " : toggle != null ? "[toggle " + (toggle.isOn ? "on" : "off") + "] " : item.GetComponent<Button>() != null ? "[button] " : "") + label);
+            }
         }
 
         private Player PlayerArg(string text)

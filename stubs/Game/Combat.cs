@@ -418,7 +418,7 @@ public class ProjectileHit : MonoBehaviour
         target.CallTakeDamage(direction * damage * dealDamageMultiplierr, hitPoint, ownWeapon, ownPlayer, true);
         PlayerVelocity body = target.GetComponent<PlayerVelocity>();
         CharacterData targetData = target.GetComponent<CharacterData>();
-        if (body != null && !targetData.block.IsBlocking()) body.AddForce(direction * force, ForceMode2D.Impulse);
+        if (body != null && !targetData.dead && !targetData.block.IsBlocking()) body.AddForce(direction * force, ForceMode2D.Impulse);
         if (DynamicParticles.instance != null) DynamicParticles.instance.PlayBulletHit(damage, transform, new HitInfo { point = hitPoint, normal = hitNormal }, projectileColor);
     }
 
