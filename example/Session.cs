@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using InControl;
+using Photon.Pun;
 using UnboundLib;
 using UnboundLib.GameModes;
 using UnityEngine;
@@ -21,6 +22,8 @@ namespace PeltaRio.Example
     {
         private readonly TextWriter output;
         private readonly List<InputDevice> pads = new List<InputDevice>();
+        private bool keyboardTaken;
+        private RelayServer server;
 
         public Session(TextWriter output, string gameFolder)
         {
@@ -79,11 +82,34 @@ namespace PeltaRio.Example
             {
                 case "player":
                     {
-                        int team = w.Length > 4 && w[3] == "team" ? Int(w[4]) : PlayerManager.instance.players.Count;
+                        int team = PlayerManager.instance.players.Count, actor = 0;
+                        for (int i = 3; i + 1 < w.Length; i += 2)
+                        {
+                            if (w[i] == "team") team = Int(w[i + 1]);
+                            else if (w[i] == "actor") actor = Int(w[i + 1]);
+                            else throw new CommandError("player X Y [team T] [actor N]");
+                        }
+                        bool mine = actor == 0 || PhotonNetwork.LocalPlayer == null || actor == PhotonNetwork.LocalPlayer.ActorNumber;
                         InputDevice pad = null;
-                        if (PlayerManager.instance.players.Count > 0) { pad = new InputDevice { Name = "Gamepad " + (pads.Count + 1) }; pads.Add(pad); }
-                        Player p = PlayerAssigner.CreatePlayer(new Vector2(Num(w[1]), Num(w[2])), team, pad);
-                        output.WriteLine("player " + p.playerID + " joins team " + p.teamID + (pad == null ? " (keyboard and mouse)" : " (" + pad.Name + ")"));
+                        if (!mine || keyboardTaken) { pad = new InputDevice { Name = "Gamepad " + (pads.Count + 1) }; pads.Add(pad); }
+                        else keyboardTaken = true;
+                        Player p = PlayerAssigner.CreatePlayer(new Vector2(Num(w[1]), Num(w[2])), team, pad, actor);
+                        output.WriteLine("player " + p.playerID + " joins team " + p.teamID + (!mine ? " (actor " + actor + ")" : pad == null ? " (keyboard and mouse)" : " (" + pad.Name + ")"));
+                        return true;
+                    }
+                case "room":
+                    {
+                        int port = Int(w[2]);
+                        if (w[1] == "create") port = (server = new RelayServer(port)).Port;
+                        else if (w[1] != "join") throw new CommandError("room create PORT or room join PORT [HOST]");
+                        RelayConnection connection = null;
+                        for (int attempt = 0; connection == null; attempt++)
+                        {
+                            try { connection = new RelayConnection(w.Length > 3 ? w[3] : "localhost", port); }
+                            catch (System.Net.Sockets.SocketException) when (attempt < 300) { System.Threading.Thread.Sleep(100); }
+                        }
+                        PhotonNetwork.JoinRoom(connection);
+                        output.WriteLine("in room at port " + port + " as actor " + connection.LocalActor + (PhotonNetwork.IsMasterClient ? " (master client)" : ""));
                         return true;
                     }
                 case "box":
@@ -164,7 +190,15 @@ namespace PeltaRio.Example
                         return true;
                     }
                 case "wait":
-                    PlayerLoop.Run(Num(w[1]));
+                    if (!PhotonNetwork.InRoom) { PlayerLoop.Run(Num(w[1])); return true; }
+                    // In a room the frames keep step with the wall clock, so both clients' time passes together.
+                    System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+                    for (int frame = 1; frame <= Mathf.RoundToInt(Num(w[1]) / PlayerLoop.FrameDuration); frame++)
+                    {
+                        PlayerLoop.RunFrame();
+                        int ahead = (int)(frame * PlayerLoop.FrameDuration * 1000f - clock.ElapsedMilliseconds);
+                        if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+                    }
                     return true;
                 case "hook":
                     if (GameModeManager.TriggerHook(w[1]) == 0) throw new CommandError("no hook '" + w[1] + "'");

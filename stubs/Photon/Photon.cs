@@ -109,7 +109,10 @@ namespace Photon.Pun
         {
             room = connection;
             offlineMode = false;
+            if (handler == null) UnityEngine.Object.DontDestroyOnLoad(handler = new GameObject("PhotonMono", typeof(PhotonHandler)));
         }
+
+        private static GameObject handler;
 
         public static void LeaveRoom()
         {
@@ -122,11 +125,8 @@ namespace Photon.Pun
             if (room != null && target != RpcTarget.MasterClient) room.Rpc(view.ViewID, method, target, parameters);
         }
 
-        /// <summary>
-        /// Host side, once a frame on the game's thread: hands the events received since the last
-        /// call to the callback targets, as PUN's dispatch does.
-        /// </summary>
-        public static void DispatchIncoming()
+        /// <summary>Once a frame on the game's thread: hands the events received since the last call to the callback targets.</summary>
+        internal static void DispatchIncoming()
         {
             if (room == null) return;
             foreach (EventData e in room.Receive().ToArray())
@@ -135,6 +135,13 @@ namespace Photon.Pun
                 foreach (IOnEventCallback target in targets.OfType<IOnEventCallback>().ToArray()) target.OnEvent(e);
             }
         }
+    }
+
+    /// <summary>Hands received events to the game once a frame, on the game's thread.</summary>
+    [DefaultExecutionOrder(-500)]
+    public class PhotonHandler : MonoBehaviour
+    {
+        private void Update() { PhotonNetwork.DispatchIncoming(); }
     }
 
     public class PhotonView : MonoBehaviour
