@@ -104,6 +104,30 @@ namespace PeltaRio.Example
                         output.WriteLine(p.data.currentCards.Count > before ? "player " + p.playerID + " picks " + card.cardName : "player " + p.playerID + " can't take " + card.cardName);
                         return true;
                     }
+                case "draw":
+                    {
+                        Player p = PlayerArg(w[1]);
+                        CardChoice.instance.StartPick(p.playerID, PickerType.Player);
+                        for (int i = Int(w[2]); i > 0; i--)
+                        {
+                            GameObject shown = CardChoice.instance.SpawnUniqueCard(Vector3.zero, Quaternion.identity);
+                            if (shown == null) { output.WriteLine("player " + p.playerID + " draws nothing: no card can be offered"); break; }
+                            PlayerLoop.RunFrame();
+                            CardInfoDisplayer display = shown.GetComponentInChildren<CardInfoDisplayer>();
+                            int art = shown.GetComponentsInChildren<Graphic>().Where(g => !(g is TMPro.TMP_Text)).Sum(g => g.vertexCount);
+                            output.WriteLine("player " + p.playerID + " draws " + display.nameText.text + " (" + shown.GetComponent<CardInfo>().rarity + "), "
+                                + (art > 0 ? "art " + art + " vertices" : "no art"));
+                            foreach (Transform row in Enumerable.Range(0, display.grid.transform.childCount).Select(display.grid.transform.GetChild).Where(t => t.name == "Stat"))
+                            {
+                                TMPro.TextMeshProUGUI[] t = row.GetComponentsInChildren<TMPro.TextMeshProUGUI>();
+                                output.WriteLine("  " + t[0].text + " " + t[1].text + (t[1].enableAutoSizing ? "  (auto-size " + F(t[1].fontSizeMin) + "-" + F(t[1].fontSizeMax) + (t[1].enableWordWrapping ? ")" : ", no wrap)") : ""));
+                            }
+                            UnityEngine.Object.Destroy(shown);
+                        }
+                        CardChoice.instance.EndPick();
+                        PlayerLoop.RunFrame();
+                        return true;
+                    }
                 case "hit":
                     {
                         Player a = PlayerArg(w[1]), b = PlayerArg(w[2]);
