@@ -211,10 +211,16 @@ public static class GameCards
         List<CardInfo> cards = new List<CardInfo>();
 
         CardInfo shockwave = Card("Shockwave", "Blocking sends out a shockwave that pushes enemies away.", CardInfo.Rarity.Uncommon);
-        GameObject wave = new GameObject("A_Shockwave", typeof(Explosion), typeof(SpawnedAttack));
-        wave.SetActive(false);
+        // The prefab is active, as a prefab asset is, but kept under an inactive holder so that it
+        // does not explode where it lies; its copies are active and explode when they start.
+        GameObject assets = new GameObject("Shockwave assets");
+        assets.SetActive(false);
+        assets.transform.SetParent(shockwave.transform, false);
+        GameObject wave = new GameObject("A_Shockwave");
+        wave.transform.SetParent(assets.transform, false);
+        wave.AddComponent<Explosion>();
+        wave.AddComponent<SpawnedAttack>();
         shockwave.gameObject.AddComponent<Block>().objectsToSpawn.Add(wave);
-        wave.transform.SetParent(shockwave.transform, false);
         cards.Add(shockwave);
 
         CardInfo big = Card("Big Bullet", "Bullets hit harder.", CardInfo.Rarity.Common);
