@@ -463,7 +463,6 @@ public class RayCastTrail : MonoBehaviour
     {
         life += TimeHandler.deltaTime;
         Vector2 previous = lastPos, delta = (Vector2)transform.position - previous;
-        lastPos = transform.position;
         if (life > 10f) { Destroy(gameObject); return; }
         if (delta.sqrMagnitude < 1e-8f) return;
         IEnumerable<RaycastHit2D> hits = Physics2D.RaycastAll(previous, delta, delta.magnitude, mask)
@@ -472,9 +471,13 @@ public class RayCastTrail : MonoBehaviour
                 && (ignoredRig == null || h.rigidbody != ignoredRig)
                 && (h.transform.root.GetComponent<Player>() == null || h.transform.root.GetComponent<Player>().playerID != teamID || timeAtSpawn + .2f < Time.time))
             .OrderBy(h => h.distance).FirstOrDefault();
-        if (first.collider == null) return;
-        transform.position = first.point;
-        GetComponent<ProjectileHit>().Hit(new HitInfo { collider = first.collider, point = first.point, normal = first.normal, transform = first.transform, rigidbody = first.rigidbody });
+        // A surface hit sees this step as cast: from lastPos to where the bullet is now.
+        if (first.collider != null)
+        {
+            GetComponent<ProjectileHit>().Hit(new HitInfo { collider = first.collider, point = first.point, normal = first.normal, transform = first.transform, rigidbody = first.rigidbody });
+            transform.position = first.point;
+        }
+        lastPos = transform.position;
     }
 }
 
