@@ -91,6 +91,7 @@ namespace PeltaRio.Example
                         GameObject box = new GameObject("Box", typeof(BoxCollider2D));
                         box.transform.position = new Vector3(Num(w[1]), Num(w[2]), 0f);
                         box.GetComponent<BoxCollider2D>().size = new Vector2(Num(w[3]), Num(w[4]));
+                        if (w.Length > 5 && w[5] == "prop") box.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Dynamic;
                         return true;
                     }
                 case "pick":
