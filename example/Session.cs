@@ -37,6 +37,7 @@ namespace PeltaRio.Example
                 foreach (Player p in PlayerManager.instance.players) UnityEngine.Object.Destroy(p.gameObject);
                 PlayerManager.instance.players.Clear();
                 foreach (BoxCollider2D box in Resources.FindObjectsOfTypeAll<BoxCollider2D>()) UnityEngine.Object.Destroy(box.gameObject);
+                foreach (ProjectileHit bullet in Resources.FindObjectsOfTypeAll<ProjectileHit>()) if (bullet.gameObject.activeInHierarchy) UnityEngine.Object.Destroy(bullet.gameObject);
                 PlayerLoop.RunFrame();
                 return;
             }
