@@ -122,7 +122,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Sink("[Info   :" + SourceName + "] " + data); }
         public void LogWarning(object data) { Sink("[Warning:" + SourceName + "] " + data); }
         public void LogError(object data) { Sink("[Error  :" + SourceName + "] " + data); }
-        public void LogDebug(object data) { }
     }
 }
 

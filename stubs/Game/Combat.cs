@@ -60,7 +60,6 @@ public class HealthHandler : Damagable
         else RPCA_Die(direction);
     }
 
-    public void Heal(float amount) { data.health = Mathf.Min(data.maxHealth, data.health + amount); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Die(Vector2 deathDirection)

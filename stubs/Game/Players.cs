@@ -43,7 +43,6 @@ public class PlayerManager : MonoBehaviour
         return new CanSeeInfo { canSee = hit.collider == null, hitPoint = hit.collider != null ? hit.point : to, distance = hit.collider != null ? hit.distance : delta.magnitude };
     }
 
-    public Player GetPlayerWithID(int id) { return players.FirstOrDefault(p => p != null && p.playerID == id); }
 }
 
 /// <summary>Builds a player object the way the game's prefab is made, and registers it.</summary>

@@ -22,7 +22,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 
@@ -32,7 +31,6 @@ namespace Photon.Realtime
     {
         public Player(int actorNumber) { ActorNumber = actorNumber; }
         public int ActorNumber { get; }
-        public bool IsLocal { get { return this == Pun.PhotonNetwork.LocalPlayer; } }
         public override string ToString() { return "#" + ActorNumber; }
     }
 
@@ -78,7 +76,6 @@ namespace Photon.Pun
 
         public static bool InRoom { get { return room != null; } }
         public static bool OfflineMode { get { return offlineMode; } set { offlineMode = value; } }
-        public static bool IsConnected { get { return room != null; } }
         public static bool IsMasterClient { get { return room == null || room.MasterActor == room.LocalActor; } }
         public static Player LocalPlayer { get { return room != null ? Actor(room.LocalActor) : null; } }
         public static Player MasterClient { get { return room != null && room.MasterActor > 0 ? Actor(room.MasterActor) : null; } }

@@ -19,7 +19,6 @@ namespace InControl
         public float Value { get { return ReadValue(); } }
         public bool IsPressed { get { return Mathf.Abs(ReadValue()) > 0.5f; } }
         public bool WasPressed { get { return ReadPressed(); } }
-        public bool WasReleased { get { return releasedFrame == Time.frameCount && !IsPressed; } }
 
         protected virtual float ReadValue() { return value_; }
         protected virtual bool ReadPressed() { return pressedFrame == Time.frameCount && IsPressed; }
@@ -52,10 +51,6 @@ namespace InControl
             return control;
         }
 
-        public InputControl Action1 { get { return GetControl(InputControlType.Action1); } }
-        public InputControl Action2 { get { return GetControl(InputControlType.Action2); } }
-        public InputControl Action3 { get { return GetControl(InputControlType.Action3); } }
-        public InputControl Action4 { get { return GetControl(InputControlType.Action4); } }
     }
 
     public class PlayerAction : OneAxisInputControl

@@ -14,11 +14,7 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
-        public static bool GetMouseButton(int button) { return held.Contains(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return down.Contains(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return up.Contains(KeyCode.Mouse0 + button); }
-        public static bool anyKeyDown { get { return down.Count > 0; } }
 
         /// <summary>Host side: the key goes down now and stays held until released.</summary>
         public static void Press(KeyCode key)
@@ -48,10 +44,6 @@ namespace UnityEngine
             releaseAtEnd.Clear();
         }
 
-        public static void ResetInputAxes()
-        {
-            held.Clear(); down.Clear(); up.Clear(); releaseAtEnd.Clear();
-        }
     }
 
     public enum KeyCode

@@ -178,7 +178,6 @@ namespace UnityEngine
     {
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
-        public bool usedByEffector { get; set; }
 
         public Rigidbody2D attachedRigidbody { get { return GetComponentInParent<Rigidbody2D>(); } }
 
@@ -266,9 +265,7 @@ namespace UnityEngine
             set { while (paths.Count < value) paths.Add(new Vector2[0]); while (paths.Count > value) paths.RemoveAt(paths.Count - 1); }
         }
 
-        public Vector2[] points { get { return paths[0]; } set { paths[0] = value; } }
         public Vector2[] GetPath(int index) { return (Vector2[])paths[index].Clone(); }
-        public void SetPath(int index, Vector2[] points) { paths[index] = (Vector2[])points.Clone(); }
 
         internal override Shape WorldShape()
         {
@@ -298,14 +295,11 @@ namespace UnityEngine
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float gravityScale { get; set; } = 1f;
         public bool simulated { get; set; } = true;
-        public bool isKinematic { get { return bodyType == RigidbodyType2D.Kinematic; } set { bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; } }
 
         public Vector2 position { get { return transform.position; } set { transform.position = new Vector3(value.x, value.y, transform.position.z); } }
         public float rotation { get { return transform.eulerAngles.z; } set { transform.rotation = Quaternion.Euler(0f, 0f, value); } }
 
-        public void AddForce(Vector2 force) { AddForce(force, ForceMode2D.Force); }
 
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
@@ -342,7 +336,6 @@ namespace UnityEngine
     public struct ColliderDistance2D
     {
         public float distance { get; set; }
-        public bool isOverlapped { get { return distance < 0f; } }
         public bool isValid { get; set; }
         public Vector2 pointA { get; set; }
         public Vector2 pointB { get; set; }
@@ -352,10 +345,8 @@ namespace UnityEngine
     public static class Physics2D
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
         public static bool queriesHitTriggers = true;
         public static bool queriesStartInColliders = true;
-        public static Vector2 gravity = new Vector2(0f, -9.81f);
 
         private static IEnumerable<Collider2D> Candidates(int layerMask)
         {
@@ -390,11 +381,6 @@ namespace UnityEngine
             return Cast(origin, Mathf.Max(0f, radius), direction, distance, layerMask);
         }
 
-        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            RaycastHit2D[] hits = CircleCastAll(origin, radius, direction, distance, layerMask);
-            return hits.Length > 0 ? hits[0] : default(RaycastHit2D);
-        }
 
         private static RaycastHit2D[] Cast(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask)
         {
@@ -423,10 +409,6 @@ namespace UnityEngine
             return Candidates(layerMask).Where(c => c.WorldShape().Distance(point, out Vector2 _) <= radius).ToArray();
         }
 
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers)
-        {
-            return OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
-        }
 
         public static Collider2D[] OverlapPointAll(Vector2 point) { return OverlapPointAll(point, DefaultRaycastLayers); }
 
@@ -455,6 +437,5 @@ namespace UnityEngine
 
         public static void SyncTransforms() { }
 
-        public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true) { }
     }
 }

@@ -197,12 +197,7 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutine(Coroutine coroutine) { if (coroutine != null) Finish(coroutine); }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray()) if (c.Owner == owner && c.Routine == routine) Finish(c);
-        }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
@@ -256,7 +251,6 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount { get; private set; }
         public static float timeScale { get { return timeScale_; } set { timeScale_ = Mathf.Max(0f, value); } }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
 
         public static float deltaTime
         {

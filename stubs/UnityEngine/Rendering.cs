@@ -59,7 +59,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
     }
 
     public class Renderer : Component
@@ -67,8 +66,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
     }
 
     public sealed class SpriteRenderer : Renderer { }
@@ -124,14 +121,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] target, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            int count = System.Math.Min(target.Length, data.Length - start);
-            if (count <= 0) return false;
-            System.Array.Copy(data, start, target, 0, count);
-            return true;
-        }
     }
 
     public class AudioBehaviour : Behaviour { }
@@ -153,7 +142,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float time { get; set; }
-        public bool mute { get; set; }
         public bool isPlaying { get { return clipPlaying || oneShots.Count > 0; } }
         private bool clipPlaying;
 
@@ -172,7 +160,6 @@ namespace UnityEngine
             time = 0f;
         }
 
-        public void PlayOneShot(AudioClip shot) { PlayOneShot(shot, 1f); }
 
         public void PlayOneShot(AudioClip shot, float volumeScale)
         {

@@ -42,7 +42,6 @@ namespace UnityEngine
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -57,9 +56,7 @@ namespace UnityEngine
         private static float Div(float a, float b) { return b == 0f ? a : a / b; }
 
         public Vector3 localPosition { get { return localPosition_; } set { localPosition_ = value; } }
-        public Quaternion localRotation { get { return localRotation_; } set { localRotation_ = value; } }
         public Vector3 localScale { get { return localScale_; } set { localScale_ = value; } }
-        public Vector3 localEulerAngles { get { return localRotation_.eulerAngles; } set { localRotation_ = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -80,8 +77,6 @@ namespace UnityEngine
             get { return parentInternal == null ? localScale_ : Vector3.Scale(parentInternal.lossyScale, localScale_); }
         }
 
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } set { rotation = Quaternion.FromToRotation(Vector3.up, value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
 
         public Vector3 TransformPoint(Vector3 point)
@@ -96,17 +91,8 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
 
-        public void Translate(Vector3 translation) { position += translation; }
-        public void Rotate(Vector3 eulers) { localRotation_ = localRotation_ * Quaternion.Euler(eulers); }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.parentInternal) if (t == parent) return true;
-            return false;
-        }
 
         public Transform Find(string name)
         {

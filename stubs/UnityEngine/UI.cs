@@ -15,7 +15,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
         public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
@@ -24,7 +23,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
         public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in listeners.ToArray()) a(arg); }
     }
@@ -51,9 +49,6 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount { get { return positions.Count; } }
-        public int currentIndexCount { get { return indices.Count; } }
-        public IReadOnlyList<Vector3> Positions { get { return positions; } }
-        public IReadOnlyList<Color32> Colors { get { return colors; } }
 
         public void Clear() { positions.Clear(); colors.Clear(); indices.Clear(); }
 
@@ -82,12 +77,9 @@ namespace UnityEngine.UI
 
         /// <summary>Host side: the vertices and triangles of the last mesh this graphic built.</summary>
         public int vertexCount { get { return mesh.currentVertCount; } }
-        public int triangleCount { get { return mesh.currentIndexCount / 3; } }
         public int rebuilds { get; private set; }
 
         public virtual void SetVerticesDirty() { dirty.Add(this); }
-        public virtual void SetAllDirty() { SetVerticesDirty(); }
-        public virtual void SetMaterialDirty() { }
 
         protected override void OnEnable() { SetVerticesDirty(); }
 
@@ -130,7 +122,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
