@@ -14,7 +14,7 @@ namespace InControl
     public class OneAxisInputControl
     {
         private float value_;
-        private int pressedFrame = -1, releasedFrame = -1;
+        private int pressedFrame = -1;
 
         public float Value { get { return ReadValue(); } }
         public bool IsPressed { get { return Mathf.Abs(ReadValue()) > 0.5f; } }
@@ -30,7 +30,6 @@ namespace InControl
             bool was = Mathf.Abs(value_) > 0.5f, now = Mathf.Abs(value) > 0.5f;
             value_ = value;
             if (!was && now) pressedFrame = Time.frameCount + 1;
-            if (was && !now) releasedFrame = Time.frameCount + 1;
         }
     }
 

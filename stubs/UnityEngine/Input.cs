@@ -1,5 +1,5 @@
-// Stand-in for Unity's Input class: the host presses keys and mouse buttons and moves the mouse
-// (Press, Release, Click, MoveMouse); "down" states last for the frame in which they happen.
+// Stand-in for Unity's Input class: the host taps keys and mouse buttons (Tap) and moves the mouse
+// (mousePosition); a tap is down and held for the next frame only.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; set; }
 
@@ -16,21 +15,10 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
         public static bool GetMouseButtonDown(int button) { return down.Contains(KeyCode.Mouse0 + button); }
 
-        /// <summary>Host side: the key goes down now and stays held until released.</summary>
-        public static void Press(KeyCode key)
-        {
-            if (held.Add(key)) down.Add(key);
-        }
-
-        public static void Release(KeyCode key)
-        {
-            if (held.Remove(key)) up.Add(key);
-        }
-
         /// <summary>Host side: a press that is released at the end of the frame.</summary>
         public static void Tap(KeyCode key)
         {
-            Press(key);
+            if (held.Add(key)) down.Add(key);
             releaseAtEnd.Add(key);
         }
 
@@ -39,7 +27,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             down.Clear();
-            up.Clear();
             foreach (KeyCode key in releaseAtEnd) held.Remove(key);
             releaseAtEnd.Clear();
         }
