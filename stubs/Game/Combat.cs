@@ -60,7 +60,6 @@ public class HealthHandler : Damagable
         else RPCA_Die(direction);
     }
 
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Die(Vector2 deathDirection)
     {

@@ -42,7 +42,6 @@ public class PlayerManager : MonoBehaviour
         RaycastHit2D hit = Physics2D.RaycastAll(from, delta, delta.magnitude, GroundMask).FirstOrDefault(h => h.collider != null && !h.collider.isTrigger);
         return new CanSeeInfo { canSee = hit.collider == null, hitPoint = hit.collider != null ? hit.point : to, distance = hit.collider != null ? hit.distance : delta.magnitude };
     }
-
 }
 
 /// <summary>Builds a player object the way the game's prefab is made, and registers it.</summary>

@@ -85,7 +85,6 @@ namespace UnboundLib.Cards
 
         public abstract void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats);
 
-
         public static void BuildCard<T>() where T : CustomCard { BuildCard<T>(null); }
 
         public static void BuildCard<T>(Action<CardInfo> callback) where T : CustomCard

@@ -49,7 +49,6 @@ namespace InControl
                 controls[controlType] = control = new InputControl { Target = controlType };
             return control;
         }
-
     }
 
     public class PlayerAction : OneAxisInputControl

@@ -30,7 +30,6 @@ namespace UnityEngine
             foreach (KeyCode key in releaseAtEnd) held.Remove(key);
             releaseAtEnd.Clear();
         }
-
     }
 
     public enum KeyCode

@@ -300,7 +300,6 @@ namespace UnityEngine
         public Vector2 position { get { return transform.position; } set { transform.position = new Vector3(value.x, value.y, transform.position.z); } }
         public float rotation { get { return transform.eulerAngles.z; } set { transform.rotation = Quaternion.Euler(0f, 0f, value); } }
 
-
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
             if (bodyType != RigidbodyType2D.Dynamic) return;
@@ -381,7 +380,6 @@ namespace UnityEngine
             return Cast(origin, Mathf.Max(0f, radius), direction, distance, layerMask);
         }
 
-
         private static RaycastHit2D[] Cast(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask)
         {
             Vector2 d = direction.normalized;
@@ -409,7 +407,6 @@ namespace UnityEngine
             return Candidates(layerMask).Where(c => c.WorldShape().Distance(point, out Vector2 _) <= radius).ToArray();
         }
 
-
         public static Collider2D[] OverlapPointAll(Vector2 point) { return OverlapPointAll(point, DefaultRaycastLayers); }
 
         public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask)
@@ -436,6 +433,5 @@ namespace UnityEngine
         }
 
         public static void SyncTransforms() { }
-
     }
 }

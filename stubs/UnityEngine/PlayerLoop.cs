@@ -197,8 +197,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in coroutines.ToArray()) if (c.Owner == owner) Finish(c);

@@ -120,7 +120,6 @@ namespace UnityEngine
             System.Array.Copy(source, 0, data, start, count);
             return true;
         }
-
     }
 
     public class AudioBehaviour : Behaviour { }
@@ -159,7 +158,6 @@ namespace UnityEngine
             oneShots.Clear();
             time = 0f;
         }
-
 
         public void PlayOneShot(AudioClip shot, float volumeScale)
         {

@@ -42,7 +42,6 @@ namespace UnityEngine
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             Vector3 p = position; Quaternion r = rotation; Vector3 s = lossyScale;
@@ -90,9 +89,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-
-
-
 
         public Transform Find(string name)
         {

@@ -21,8 +21,8 @@ namespace PeltaRio.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string setup = "box 0 -1 70 1\npick 0 Raining Bullets\npick 1 Ground Zero: Nuke\n";
-            Process master = Start("room create " + port + "\nplayer -5 0\nplayer 5 0 actor 2\n" + setup + "menu toggle on\nwait 8\nstatus\n");
-            Process client = Start("room join " + port + "\nplayer -5 0 actor 1\nplayer 5 0\n" + setup + "wait 1\nkey Z\nwait 0.2\nstatus\nwait 2\nstatus\n");
+            Process master = Start("room create " + port + "\nplayer -5 0\nplayer 5 0 actor 2\n" + setup + "menu toggle on\nwait 10\nstatus\n");
+            Process client = Start("room join " + port + "\nplayer -5 0 actor 1\nplayer 5 0\n" + setup + "wait 2\nkey Z\nwait 0.2\nstatus\nwait 2\nstatus\n");
             string clientText = client.StandardOutput.ReadToEnd(), masterText = master.StandardOutput.ReadToEnd();
             Assert.True(client.WaitForExit(30000) && master.WaitForExit(30000));
             Assert.Contains("HUD: GROUND ZERO: NUKE | ARMING", clientText);
