@@ -68,7 +68,7 @@ namespace PeltaRio.Example
                 if (!Command(w[0].ToLowerInvariant(), w)) output.WriteLine("error: unknown command '" + w[0] + "'");
             }
             catch (CommandError e) { output.WriteLine("error: " + e.Message); }
-            catch (FormatException) { output.WriteLine("error: can't read '" + line.Trim() + "'"); }
+            catch (Exception e) when (e is FormatException || e is ArgumentException) { output.WriteLine("error: can't read '" + line.Trim() + "'"); }
             catch (IndexOutOfRangeException) { output.WriteLine("error: '" + w[0] + "' needs more arguments"); }
         }
 
