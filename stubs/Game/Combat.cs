@@ -530,9 +530,8 @@ public class Explosion : MonoBehaviour
 public class DynamicParticles : MonoBehaviour
 {
     public static DynamicParticles instance;
-    public int bulletHits;
 
     private void Awake() { instance = this; }
 
-    public void PlayBulletHit(float damage, Transform spawnerTransform, HitInfo hit, Color projectileColor) { bulletHits++; }
+    public void PlayBulletHit(float damage, Transform spawnerTransform, HitInfo hit, Color projectileColor) { }
 }

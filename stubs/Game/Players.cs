@@ -389,14 +389,9 @@ public class PlayerCollision : MonoBehaviour
 
 public class PlayerSkinHandler : MonoBehaviour
 {
-    public Color lastBlink;
     public int blinks;
 
-    public void BlinkColor(Color blinkColor)
-    {
-        lastBlink = blinkColor;
-        blinks++;
-    }
+    public void BlinkColor(Color blinkColor) { blinks++; }
 }
 
 public class HealthBar : MonoBehaviour
@@ -468,12 +463,7 @@ namespace Photon.Pun
     public class SyncPlayerMovement : MonoBehaviour
     {
         private List<PlayerSyncPackage> syncPackages = new List<PlayerSyncPackage>();
-        public int blocksSent;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendBlock(BlockTrigger.BlockTriggerType blockTriggerType, bool firstBlock, bool dontSetCD)
-        {
-            blocksSent++;
-        }
+        public void SendBlock(BlockTrigger.BlockTriggerType blockTriggerType, bool firstBlock, bool dontSetCD) { }
     }
 }

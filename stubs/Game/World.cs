@@ -62,14 +62,9 @@ public class EscapeMenuHandler : MonoBehaviour
 public class GamefeelManager : MonoBehaviour
 {
     public static GamefeelManager instance;
-    public static int shakes;
-    public static Vector2 lastShake;
 
     private void Awake() { instance = this; }
 
-    public static void GameFeel(Vector2 direction)
-    {
-        shakes++;
-        lastShake = direction;
-    }
+    /// <summary>Screen shake; nothing is drawn here.</summary>
+    public static void GameFeel(Vector2 direction) { }
 }

@@ -78,15 +78,13 @@ namespace UnityEngine
 
     public sealed class TrailRenderer : Renderer
     {
-        internal int clears;
-        public void Clear() { clears++; }
+        public void Clear() { }
     }
 
     public sealed class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        public void Play() { }
+        public void Stop() { }
     }
 
     public sealed class Animator : Behaviour
@@ -129,9 +127,6 @@ namespace UnityEngine
         private static readonly List<AudioSource> playing = new List<AudioSource>();
         private readonly List<float> oneShots = new List<float>();
 
-        /// <summary>Host side: every clip started, in order, as "name" (for tests and the example).</summary>
-        public static readonly List<string> Played = new List<string>();
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -148,7 +143,6 @@ namespace UnityEngine
         {
             if (clip == null) return;
             clipPlaying = true;
-            Played.Add(clip.name);
             if (!playing.Contains(this)) playing.Add(this);
         }
 
@@ -162,7 +156,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip shot, float volumeScale)
         {
             if (shot == null) return;
-            Played.Add(shot.name);
             oneShots.Add(shot.length);
             if (!playing.Contains(this)) playing.Add(this);
         }

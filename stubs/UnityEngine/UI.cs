@@ -75,7 +75,6 @@ namespace UnityEngine.UI
 
         /// <summary>Host side: the vertices and triangles of the last mesh this graphic built.</summary>
         public int vertexCount { get { return mesh.currentVertCount; } }
-        public int rebuilds { get; private set; }
 
         public virtual void SetVerticesDirty() { dirty.Add(this); }
 
@@ -99,7 +98,6 @@ namespace UnityEngine.UI
         {
             mesh.Clear();
             OnPopulateMesh(mesh);
-            rebuilds++;
             foreach (BaseMeshEffect effect in GetComponents<BaseMeshEffect>())
                 if (effect.isActiveAndEnabled) effect.ModifyMesh(mesh);
         }
