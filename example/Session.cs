@@ -36,6 +36,7 @@ namespace PeltaRio.Example
                 // The game is already running in this process: the new session starts on an empty map.
                 foreach (Player p in PlayerManager.instance.players) UnityEngine.Object.Destroy(p.gameObject);
                 PlayerManager.instance.players.Clear();
+                CardBarHandler.instance.ResetCardBards();
                 foreach (BoxCollider2D box in Resources.FindObjectsOfTypeAll<BoxCollider2D>()) UnityEngine.Object.Destroy(box.gameObject);
                 foreach (ProjectileHit bullet in Resources.FindObjectsOfTypeAll<ProjectileHit>()) if (bullet.gameObject.activeInHierarchy) UnityEngine.Object.Destroy(bullet.gameObject);
                 PlayerLoop.RunFrame();
@@ -293,6 +294,8 @@ namespace PeltaRio.Example
                 if (bar != null && bar.hp.GetComponent<Outline>() != null) notes.Add("gold frame");
                 output.WriteLine("player " + p.playerID + " team " + p.teamID + ": health " + F(d.health) + "/" + F(d.maxHealth)
                     + " at " + V(p.transform.position) + " velocity " + V(d.playerVel.velocity) + " " + string.Join(", ", notes));
+                IReadOnlyList<string> cards = CardBarHandler.instance.Shown(p.playerID);
+                output.WriteLine("player " + p.playerID + " card bar: " + (cards.Count == 0 ? "none" : string.Join(", ", cards)));
             }
             GameObject hud = GameObject.Find("Kestrel's ultimate HUD");
             if (hud != null)

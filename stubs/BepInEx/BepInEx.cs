@@ -38,8 +38,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public static class Paths
@@ -55,12 +54,10 @@ namespace BepInEx
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             string guid = meta != null ? meta.GUID : GetType().FullName;
-            Info = meta;
             Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), true, meta);
         }
 
-        public BepInPlugin Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

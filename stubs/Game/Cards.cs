@@ -14,7 +14,6 @@ public class CardInfo : MonoBehaviour
     public string cardName = "";
     public string cardDestription = "";
     public Rarity rarity;
-    public CardThemeColor.CardThemeColorType colorTheme;
     public CardInfoStat[] cardStats = new CardInfoStat[0];
     public bool allowMultiple = true;
     public CardInfo sourceCard;
@@ -84,6 +83,8 @@ public class CardBarHandler : MonoBehaviour
         if (!bars.TryGetValue(teamId, out List<string> bar)) bars[teamId] = bar = new List<string>();
         bar.Add(card.cardName);
     }
+
+    public void ResetCardBards() { bars.Clear(); }
 
     /// <summary>The card names the bar of a player shows.</summary>
     public IReadOnlyList<string> Shown(int playerId)

@@ -247,7 +247,6 @@ public class WeaponHandler : MonoBehaviour
 public class ProjectilesToSpawn
 {
     public GameObject objectToSpawn;
-    public int numberOfSpawns = 1;
 }
 
 [System.Serializable]

@@ -29,8 +29,6 @@ public class PlayerManager : MonoBehaviour
     public class CanSeeInfo
     {
         public bool canSee;
-        public Vector2 hitPoint;
-        public float distance;
     }
 
     private void Awake() { instance = this; }
@@ -40,7 +38,7 @@ public class PlayerManager : MonoBehaviour
         Vector2 to = player.transform.position;
         Vector2 delta = to - from;
         RaycastHit2D hit = Physics2D.RaycastAll(from, delta, delta.magnitude, GroundMask).FirstOrDefault(h => h.collider != null && !h.collider.isTrigger);
-        return new CanSeeInfo { canSee = hit.collider == null, hitPoint = hit.collider != null ? hit.point : to, distance = hit.collider != null ? hit.distance : delta.magnitude };
+        return new CanSeeInfo { canSee = hit.collider == null };
     }
 }
 
@@ -99,7 +97,7 @@ public static class PlayerAssigner
         gunObject.AddComponent<Holdable>().rig = rig;
         Gun gun = gunObject.AddComponent<Gun>();
         gun.player = player;
-        gun.projectiles = new[] { new ProjectilesToSpawn { objectToSpawn = Bullets.Prefab(), numberOfSpawns = 1 } };
+        gun.projectiles = new[] { new ProjectilesToSpawn { objectToSpawn = Bullets.Prefab() } };
         Child(gunObject, "Ammo").AddComponent<GunAmmo>();
 
         GameObject bar = new GameObject("Health bar", typeof(RectTransform), typeof(Canvas));
@@ -202,7 +200,7 @@ public class GeneralInput : MonoBehaviour
     public bool controlledElseWhere;
     public Vector3 aimDirection = Vector3.right;
     public Vector3 direction;
-    public bool shootIsPressed, shootWasPressed, jumpWasPressed, blockWasPressed;
+    public bool shootIsPressed, jumpWasPressed, blockWasPressed;
     private CharacterData data;
 
     private void Awake() { data = GetComponent<CharacterData>(); }
@@ -210,7 +208,7 @@ public class GeneralInput : MonoBehaviour
     public void ResetInput()
     {
         direction = Vector3.zero;
-        shootIsPressed = shootWasPressed = jumpWasPressed = blockWasPressed = false;
+        shootIsPressed = jumpWasPressed = blockWasPressed = false;
     }
 
     private void Update()
@@ -238,7 +236,6 @@ public class GeneralInput : MonoBehaviour
         }
         data.aimDirection = aimDirection;
         shootIsPressed = actions.Fire.IsPressed;
-        shootWasPressed = actions.Fire.WasPressed;
         jumpWasPressed = actions.Jump.WasPressed;
         blockWasPressed = actions.Block.WasPressed;
     }

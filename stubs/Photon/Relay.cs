@@ -18,7 +18,7 @@ namespace Photon.Pun
     /// <summary>Frames are [length][kind][body]; values carry a type tag so both ends agree on types.</summary>
     internal static class Wire
     {
-        internal const byte Raise = 1, Welcome = 2, Event = 3, Master = 4;
+        internal const byte Raise = 1, Welcome = 2, Event = 3;
 
         internal static void Send(Stream stream, byte kind, Action<BinaryWriter> body)
         {
@@ -144,14 +144,7 @@ namespace Photon.Pun
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-            int before = MasterActor;
             lock (clients) clients.Remove(actor);
-            int after = MasterActor;
-            NetworkStream[] others;
-            lock (clients) others = clients.Values.ToArray();
-            if (after != before)
-                foreach (NetworkStream other in others)
-                    try { Wire.Send(other, Wire.Master, w => w.Write(after)); } catch (IOException) { }
         }
 
         public void Dispose() { listener.Stop(); }
@@ -162,7 +155,7 @@ namespace Photon.Pun
     {
         private readonly TcpClient client;
         private readonly NetworkStream stream;
-        private readonly ConcurrentQueue<object> inbox = new ConcurrentQueue<object>();
+        private readonly ConcurrentQueue<EventData> inbox = new ConcurrentQueue<EventData>();
         private readonly long clockOffset;
 
         public RelayConnection(string host, int port)
@@ -178,7 +171,7 @@ namespace Photon.Pun
         }
 
         public int LocalActor { get; }
-        public int MasterActor { get; private set; }
+        public int MasterActor { get; }
         public int Timestamp { get { return unchecked((int)(Environment.TickCount64 + clockOffset)); } }
 
         private void Listen()
@@ -187,9 +180,7 @@ namespace Photon.Pun
             {
                 for (BinaryReader r = Wire.Read(stream); r != null; r = Wire.Read(stream))
                 {
-                    byte kind = r.ReadByte();
-                    if (kind == Wire.Master) inbox.Enqueue(r.ReadInt32());
-                    else if (kind == Wire.Event) inbox.Enqueue(new EventData { Code = r.ReadByte(), Sender = r.ReadInt32(), CustomData = Wire.ReadValue(r) });
+                    if (r.ReadByte() == Wire.Event) inbox.Enqueue(new EventData { Code = r.ReadByte(), Sender = r.ReadInt32(), CustomData = Wire.ReadValue(r) });
                 }
             }
             catch (IOException) { }
@@ -214,11 +205,7 @@ namespace Photon.Pun
 
         public IEnumerable<EventData> Receive()
         {
-            while (inbox.TryDequeue(out object item))
-            {
-                if (item is int master) MasterActor = master;
-                else yield return (EventData)item;
-            }
+            while (inbox.TryDequeue(out EventData item)) yield return item;
         }
 
         public void Leave() { client.Close(); }

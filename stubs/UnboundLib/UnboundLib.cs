@@ -100,7 +100,6 @@ namespace UnboundLib.Cards
             info.cardName = card.GetTitle();
             info.cardDestription = card.GetDescription();
             info.rarity = card.GetRarity();
-            info.colorTheme = card.GetTheme();
             info.cardStats = card.GetStats() ?? new CardInfoStat[0];
             info.cardArt = card.GetCardArt();
             info.sourceCard = info;

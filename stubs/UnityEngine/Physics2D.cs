@@ -325,7 +325,6 @@ namespace UnityEngine
         public Vector2 normal { get; set; }
         public Vector2 centroid { get; set; }
         public float distance { get; set; }
-        public float fraction { get; set; }
         public Rigidbody2D rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
 
@@ -335,7 +334,6 @@ namespace UnityEngine
     public struct ColliderDistance2D
     {
         public float distance { get; set; }
-        public bool isValid { get; set; }
         public Vector2 pointA { get; set; }
         public Vector2 pointB { get; set; }
         public Vector2 normal { get; set; }
@@ -344,8 +342,6 @@ namespace UnityEngine
     public static class Physics2D
     {
         public const int DefaultRaycastLayers = ~4;
-        public static bool queriesHitTriggers = true;
-        public static bool queriesStartInColliders = true;
 
         private static IEnumerable<Collider2D> Candidates(int layerMask)
         {
@@ -353,27 +349,16 @@ namespace UnityEngine
             {
                 if (!c.isActiveAndEnabled) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && !queriesHitTriggers) continue;
                 yield return c;
             }
         }
 
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            RaycastHit2D[] hits = RaycastAll(origin, direction, distance, layerMask);
-            return hits.Length > 0 ? hits[0] : default(RaycastHit2D);
-        }
-
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) { return RaycastAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers); }
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance) { return RaycastAll(origin, direction, distance, DefaultRaycastLayers); }
 
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance, int layerMask)
         {
             return Cast(origin, 0f, direction, distance, layerMask);
         }
-
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction) { return CircleCastAll(origin, radius, direction, float.PositiveInfinity, DefaultRaycastLayers); }
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance) { return CircleCastAll(origin, radius, direction, distance, DefaultRaycastLayers); }
 
         public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask)
         {
@@ -390,11 +375,9 @@ namespace UnityEngine
             {
                 Shape shape = c.WorldShape();
                 if (!shape.Cast(origin, d, distance, radius, out float t, out Vector2 normal, out Vector2 point)) continue;
-                if (t == 0f && !queriesStartInColliders) continue;
                 hits.Add(new RaycastHit2D
                 {
                     collider = c, distance = t, point = point, normal = normal, centroid = origin + d * t,
-                    fraction = float.IsInfinity(distance) || distance <= 0f ? 0f : t / distance,
                 });
             }
             return hits.OrderBy(h => h.distance).ToArray();
@@ -429,7 +412,7 @@ namespace UnityEngine
         {
             float d = Shape.Between(colliderA.WorldShape(), colliderB.WorldShape(), out Vector2 a, out Vector2 b);
             Vector2 n = (b - a).sqrMagnitude > 1e-12f ? (b - a).normalized : Vector2.up;
-            return new ColliderDistance2D { distance = d, pointA = a, pointB = b, normal = d < 0f ? -n : n, isValid = true };
+            return new ColliderDistance2D { distance = d, pointA = a, pointB = b, normal = d < 0f ? -n : n };
         }
 
         public static void SyncTransforms() { }

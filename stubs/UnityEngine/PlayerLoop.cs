@@ -35,18 +35,16 @@ namespace UnityEngine
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.inFixedStep = true;
-                Time.fixedTime += Time.fixedDeltaTime;
                 try
                 {
                     Call("FixedUpdate");
                     Rigidbody2D.Simulate(Time.fixedDeltaTime);
                 }
                 finally { Time.inFixedStep = false; }
-                StepCoroutines(true);
             }
             StartPending();
             Call("Update");
-            StepCoroutines(false);
+            StepCoroutines();
             Call("LateUpdate");
             UI.Graphic.RebuildDirty();
             AudioSource.Advance(unscaledDelta);
@@ -208,13 +206,12 @@ namespace UnityEngine
             coroutines.Remove(c);
         }
 
-        private static void StepCoroutines(bool fixedStep)
+        private static void StepCoroutines()
         {
             foreach (Coroutine c in coroutines.ToArray())
             {
                 if (c.Done) continue;
                 if (!Object.Alive(c.Owner) || !c.Owner.gameObject.activeInHierarchy) { Finish(c); continue; }
-                if (c.WaitsForFixed != fixedStep) continue;
                 if (c.WaitFor != null && !c.WaitFor.Done) continue;
                 if (c.ResumeAt > Time.time + 1e-6f) continue;
                 Advance(c);
@@ -223,14 +220,13 @@ namespace UnityEngine
 
         private static void Advance(Coroutine c)
         {
-            c.WaitFor = null; c.ResumeAt = 0f; c.WaitsForFixed = false;
+            c.WaitFor = null; c.ResumeAt = 0f;
             bool more;
             try { more = c.Routine.MoveNext(); }
             catch (Exception e) { Finish(c); ExceptionHandler(e); return; }
             if (!more) { Finish(c); return; }
             object current = c.Routine.Current;
             if (current is WaitForSeconds wait) c.ResumeAt = Time.time + wait.Seconds;
-            else if (current is WaitForFixedUpdate) c.WaitsForFixed = true;
             else if (current is Coroutine other) c.WaitFor = other;
             else if (current is IEnumerator nested) c.WaitFor = StartCoroutine(c.Owner, nested);
         }
@@ -244,7 +240,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float time { get; private set; }
-        public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount { get; private set; }
@@ -273,17 +268,12 @@ namespace UnityEngine
         internal float Seconds { get { return m_Seconds; } }
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
         internal readonly IEnumerator Routine;
         internal Coroutine WaitFor;
         internal float ResumeAt;
-        internal bool WaitsForFixed;
         internal bool Done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Routine = routine; }
@@ -329,10 +319,4 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public RequireComponent(Type type) { }
-    }
 }

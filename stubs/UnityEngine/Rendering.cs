@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 20f;
         public int pixelWidth { get; set; } = 1920;
         public int pixelHeight { get; set; } = 1080;
@@ -69,10 +68,6 @@ namespace UnityEngine
     }
 
     public sealed class SpriteRenderer : Renderer { }
-
-    public sealed class MeshRenderer : Renderer { }
-
-    public sealed class LineRenderer : Renderer { }
 
     public sealed class ParticleSystemRenderer : Renderer { }
 

@@ -15,7 +15,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 
@@ -23,7 +22,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in listeners.ToArray()) a(arg); }
     }
 }
@@ -125,8 +123,6 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
 
-    public class RawImage : MaskableGraphic { }
-
     public class Text : MaskableGraphic
     {
         private string text_ = "";
@@ -171,12 +167,10 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         private float value_;
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
-        public Direction direction { get; set; }
         public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
 
         public float value
@@ -217,10 +211,6 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center, Right, Midline }
-
-    public class TMP_FontAsset : UnityEngine.Object { }
-
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         private string text_ = "";
@@ -230,8 +220,6 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public bool enableWordWrapping { get; set; } = true;
-        public TextAlignmentOptions alignment { get; set; }
-        public TMP_FontAsset font { get; set; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

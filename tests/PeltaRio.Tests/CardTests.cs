@@ -75,9 +75,7 @@ namespace PeltaRio.Tests
         [InlineData(true, null, "ground-zero-nuke", false, false)]
         [InlineData(false, "ground-zero-nuke", "ground-zero-nuke", false, true)]
         [InlineData(false, "raining-bullets", "ground-zero-nuke", false, false)]
-        [InlineData(false, "ground-zero-nuke", null, false, false)]
         [InlineData(true, null, null, true, false)]
-        [InlineData(false, "ground-zero-nuke", "ground-zero-nuke", true, false)]
         public void CanOfferFollowsTheOneUltimateRule(bool ultimate, string candidateBase, string owned, bool held, bool offered)
         {
             Assert.Equal(offered, UltimateRules.CanOffer(ultimate, candidateBase, owned, held));

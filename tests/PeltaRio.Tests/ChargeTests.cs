@@ -63,11 +63,11 @@ namespace PeltaRio.Tests
             string text = g.Output.ToString();
             Assert.Contains("HUD: GROUND ZERO: NUKE | 100% | [Z]  DETONATE", text);
             Assert.Contains("HUD: RAINING BULLETS | 100% | [Y]  UNLEASH", text);
-            Assert.Contains("alive, gold frame", Line(text, "player 0"));
+            Assert.Contains("alive, gold frame", Line(text, "player 0 team"));
             g.Do("key Z", "status");
             text = g.Output.ToString();
             Assert.Contains("HUD: GROUND ZERO: NUKE | ARMING | 1.0s TO DETONATION", text.Substring(text.LastIndexOf("t=")));
-            Assert.DoesNotContain("gold frame", Line(text, "player 0"));
+            Assert.DoesNotContain("gold frame", Line(text, "player 0 team"));
         }
 
         private static string Line(string text, string start)

@@ -16,6 +16,7 @@ namespace PeltaRio.Tests
             Assert.Contains("player 0 team 0: health 70.00/100.00", text);
             Assert.Contains("player 1 team 1: health 100.00/100.00", text);
             Assert.Contains("HUD: GROUND ZERO: NUKE | 3% | ULTIMATE CHARGING", text);
+            Assert.Contains("player 0 card bar: Ground Zero: Nuke", text);
         }
     }
 }

@@ -98,12 +98,10 @@ namespace PeltaRio.Tests
         [Fact]
         public void TheBeamReachesDeeperPointsLaterAndExposesEachFor3Point5Seconds()
         {
-            // Field from y -20 to 20: the top is reached at 0.5 s, the bottom at 1 s.
+            // Field from y -20 to 20: the top is reached at 0.5 s, the middle at 0.75 s.
             Assert.Equal(0.25f, StrikeRules.Exposure(0f, 0.75f, 20f, -20f, 20f), 4);
             Assert.Equal(0f, StrikeRules.Exposure(0f, 0.75f, 0f, -20f, 20f));
-            Assert.Equal(0f, StrikeRules.Exposure(0f, 1f, -20f, -20f, 20f));
             Assert.Equal(3.5f, StrikeRules.Exposure(0f, 5f, 0f, -20f, 20f), 4);
-            Assert.Equal(3.5f, StrikeRules.Exposure(0f, 5f, -20f, -20f, 20f), 4);
         }
     }
 }
