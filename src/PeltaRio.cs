@@ -388,6 +388,6 @@ namespace PeltaRio
         internal Player Attacker;
         internal float Remaining, Interval, Next, TickDamage;
         internal int Ticks;
-        internal bool Glow, Void;
+        internal bool Glow, Void, Reflection;
     }
 }

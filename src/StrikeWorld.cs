@@ -341,7 +341,7 @@ namespace PeltaRio
                 if (actor != null && (actor.dead || !actor.isPlaying)) continue;
                 // The directly hit player counts as distance 0. Others are measured from their
                 // centre, or from the nearest point of a non-character collider.
-                float d = actor == primary ? 0f : Vector2.Distance(point, actor != null ? (Vector2)actor.transform.position : c.bounds.ClosestPoint(point));
+                float d = actor != null && actor == primary ? 0f : Vector2.Distance(point, actor != null ? (Vector2)actor.transform.position : c.bounds.ClosestPoint(point));
                 float amount = Launcher
                     ? ArsenalRules.RocketDamage(actor != null ? actor.maxHealth : 100f, d)
                     : StrikeRules.MissileDamage(Magazine, d, Radius);

@@ -615,7 +615,7 @@ namespace PeltaRio
         internal float Remaining, Interval, Next;
         internal float TickDamage;
         internal int Ticks;
-        internal bool Glow, Void;
+        internal bool Glow, Void, Reflection;
     }
 
     internal static class UltimateDamage
@@ -686,7 +686,7 @@ namespace PeltaRio
                 // sender's schedule. The 0.001 floor keeps the first tick from being due
                 // immediately on a negative wait.
                 var packet = new UltimateDamagePacket { Attacker = attacker, Interval = interval, Next = Mathf.Max(0.001f, interval - age), Ticks = ticks,
-                    TickDamage = amount / ticks, Remaining = duration, Glow = immediateGlow, Void = (flags & 4) != 0 };
+                    TickDamage = amount / ticks, Remaining = duration, Glow = immediateGlow, Void = (flags & 4) != 0, Reflection = (flags & 8) != 0 };
                 UltimateController c = UltimateController.Get(victim);
                 c.DamagePackets.Add(packet);
                 return;
@@ -720,7 +720,7 @@ namespace PeltaRio
                         if (!packet.Void || !RainDotProfile.VoidImmune(c.Data))
                             c.Data.healthHandler.DoDamage(Vector2.up * packet.TickDamage,
                                 c.Data.transform.position, new Color(0.75f, 0.25f, 1f),
-                                Source(packet.Attacker, false), packet.Attacker, true, true, true);
+                                Source(packet.Attacker, false, packet.Reflection), packet.Attacker, true, true, true);
                     }
                 }
                 // Removal goes by ticks left, not Remaining. A packet whose attacker is gone still

@@ -62,7 +62,7 @@ internal static class UltimateDamage {
             int ticks = glow ? 8 : Mathf.Max(1, Mathf.CeilToInt(duration / 0.25f));
             float interval = duration / ticks;
             UltimateController.Get(victim).DamagePackets.Add(new UltimateDamagePacket {
-                Attacker = attacker, Interval = interval, Next = Mathf.Max(0.001f, interval - age), Ticks = ticks, TickDamage = amount / ticks, Remaining = duration, Glow = glow, Void = (flags & 4) != 0,
+                Attacker = attacker, Interval = interval, Next = Mathf.Max(0.001f, interval - age), Ticks = ticks, TickDamage = amount / ticks, Remaining = duration, Glow = glow, Void = (flags & 4) != 0, Reflection = (flags & 8) != 0,
             });
         }
         else data.healthHandler.TakeDamage(Vector2.up * amount, data.transform.position, (flags & 2) != 0 ? new Color(0.75f, 0.2f, 1f) : Color.white, Source(attacker, (flags & 2) != 0, (flags & 8) != 0), attacker, true, false);
@@ -79,7 +79,7 @@ internal static class UltimateDamage {
         // A large dt can fire several ticks in one frame; the loop stops once the victim dies.
         while (p.Next <= 0f && p.Ticks > 0 && !c.Data.dead) {
             p.Next += p.Interval; p.Ticks--;
-            if (p.Attacker != null && (!p.Void || !RainDotProfile.VoidImmune(c.Data))) c.Data.healthHandler.DoDamage(Vector2.up * p.TickDamage, c.Data.transform.position, new Color(0.75f, 0.25f, 1f), Source(p.Attacker, false), p.Attacker, true, true, true);
+            if (p.Attacker != null && (!p.Void || !RainDotProfile.VoidImmune(c.Data))) c.Data.healthHandler.DoDamage(Vector2.up * p.TickDamage, c.Data.transform.position, new Color(0.75f, 0.25f, 1f), Source(p.Attacker, false, p.Reflection), p.Attacker, true, true, true);
         }
         if (p.Ticks <= 0) c.DamagePackets.RemoveAt(i);
         }

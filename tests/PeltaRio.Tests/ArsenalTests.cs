@@ -55,6 +55,28 @@ namespace PeltaRio.Tests
             Assert.True(-g.P(0).data.playerVel.velocity.x > g.P(1).data.playerVel.velocity.x + 10f);
         }
 
+        /// <summary>A damagable object that is no player, as the game's breakable props are.</summary>
+        private sealed class Crate : Damagable
+        {
+            internal float Taken;
+            public override void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true) { Taken += damage.magnitude; }
+            public override void TakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true, bool ignoreBlock = false) { }
+            public override void TakeDamage(Vector2 damage, Vector2 position, Color dmgColor, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true, bool ignoreBlock = false) { }
+        }
+
+        [Fact]
+        public void ARocketOnAWallHurtsANearbyObjectByItsDistance()
+        {
+            Game g = new Game();
+            g.Do("player -2 0", "player 20 0", "box 0 -1 70 1", "box 3 2 1 6", "pick 0 Real fucking gun", "pick 0 Kaboom bitch");
+            Crate crate = new GameObject("Crate", typeof(BoxCollider2D)).AddComponent<Crate>();
+            crate.transform.position = new Vector3(0f, 3f, 0f);
+            g.Charge(0);
+            g.Do("mouse 3 0", "key Z", "fire 0 on", "wait 0.1", "fire 0 off", "wait 0.2");
+            // The blast at the wall is about 3.2 from the crate's nearest corner, not a direct hit.
+            Assert.InRange(crate.Taken, 45f, 60f);
+        }
+
         /// <summary>One round from player 1 toward player 0 through the given wall.</summary>
         private static float ThroughWall(string wall)
         {

@@ -81,6 +81,11 @@ namespace PeltaRio.Tests
             g.Do("key Z", "pad 1 Action4", "hit 1 0 50");
             Assert.Equal(65f, g.P(0).data.health, 3);
             Assert.Equal(100f - 10.5f * .7f, g.P(1).data.health, 3);
+            // Reflected damage over time stays a reflection in each of its ticks.
+            UltimateDamage.Deliver(g.P(0).data, g.P(1), 10f, 1f, reflection: true);
+            g.Do("wait 1.1");
+            Assert.Equal(58f, g.P(0).data.health, 3);
+            Assert.Equal(100f - 10.5f * .7f, g.P(1).data.health, 3);
         }
 
         [Fact]
