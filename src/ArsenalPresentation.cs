@@ -19,8 +19,7 @@ public sealed class ArsenalPresentation : MaskableGraphic
 	{
 		// Near-zero aim (squared length at or below 0.01) falls back to facing right instead of
 		// normalizing noise.
-		Vector2 raw = c.Arsenal.Aim.sqrMagnitude>.01f ? (Vector2)c.Arsenal.Aim.normalized : Vector2.right;
-		Vector2 aim = raw;
+		Vector2 aim = c.Arsenal.Aim.sqrMagnitude>.01f ? c.Arsenal.Aim.normalized : Vector2.right;
 		// Flip the perpendicular when aiming left so "up" stays screen-up and the weapon is
 		// mirrored rather than drawn upside down.
 		Vector2 up=new(-aim.y,aim.x); up *= aim.x<0?-1:1;
@@ -124,7 +123,7 @@ public sealed class ArsenalPresentation : MaskableGraphic
 		int cells=owner.Arsenal.Rocket?3:30;float width=owner.Arsenal.Rocket?.5f:1.35f,dx=width/cells;
 		for(int i=0;i<cells;i++)mesh.Rect(p.Grip.x+p.Up.x*.66f*p.Scale+i*dx-width*.5f,p.Grip.y+p.Up.y*.66f*p.Scale,
 			dx*.6f,.075f,i<owner.Arsenal.Ammo?UltimatePainter.Cream:UltimatePainter.Smoke);
-		foreach(var v in mesh.Vertices)vh.AddVert(new(v.X,v.Y),(Color32)new Color(v.Color.R,v.Color.G,v.Color.B,v.Color.A),Vector2.zero);
+		foreach(var v in mesh.Vertices)vh.AddVert(new(v.X,v.Y),new Color(v.Color.R,v.Color.G,v.Color.B,v.Color.A),Vector2.zero);
 		for(int i=0;i<mesh.Indices.Count;i+=3)vh.AddTriangle(mesh.Indices[i],mesh.Indices[i+1],mesh.Indices[i+2]);
 	}
 }

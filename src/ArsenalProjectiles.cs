@@ -286,7 +286,7 @@ public sealed class ArsenalProjectiles : MaskableGraphic
             UltimatePainter.RifleSurface(mesh, burst.Position.x, burst.Position.y, burst.Direction.x, burst.Direction.y,
                 burst.Age, burst.Seed, burst.Exit);
         }
-        foreach (var vertex in mesh.Vertices) { var v = vertex; vh.AddVert(new Vector3(v.X, v.Y), new Color(v.Color.R, v.Color.G, v.Color.B, v.Color.A), Vector2.zero); }
+        foreach (var v in mesh.Vertices) vh.AddVert(new Vector3(v.X, v.Y), new Color(v.Color.R, v.Color.G, v.Color.B, v.Color.A), Vector2.zero);
         for (int i = 0; i < mesh.Indices.Count; i += 3) vh.AddTriangle(mesh.Indices[i], mesh.Indices[i + 1], mesh.Indices[i + 2]);
     }
 

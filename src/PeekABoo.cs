@@ -198,7 +198,7 @@ namespace PeltaRio
         [HarmonyPriority(Priority.First)]
         static void BeforeLimits(bool firstBlock, BlockTrigger.BlockTriggerType triggerType, ref bool dontSetCD)
         {
-            if (PeekBlockScope.Depth>0&firstBlock&&triggerType==BlockTrigger.BlockTriggerType.Default)
+            if (PeekBlockScope.Depth>0&&firstBlock&&triggerType==BlockTrigger.BlockTriggerType.Default)
             {
                 dontSetCD=false;
             }

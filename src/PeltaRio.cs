@@ -29,15 +29,15 @@ namespace PeltaRio
         internal int StatusRevision, LastStatusRevision;
         internal static readonly AccessTools.FieldRef<PlayerVelocity, bool> Simulated = AccessTools.FieldRefAccess<PlayerVelocity, bool>("simulated");
         internal bool IsArsenal
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "real-fucking-gun"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "real-fucking-gun"; } }
         internal bool IsLauncher
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<KaboomBitch>() != null); } }
         internal bool AbilityBusy
         { get { return State.Casting || Timed.Active || Arsenal.Active || RainRemaining > 0f || StrikeRemaining > 0f; } }
         internal bool IsGuard
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "spiky-defense"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "spiky-defense"; } }
         internal bool IsVeil
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "invisibility"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "invisibility"; } }
         internal bool IsFortress
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<DontMissNow>() != null); } }
         internal bool IsTimeStop
@@ -51,9 +51,9 @@ namespace PeltaRio
         internal int TimedVariant
         { get { return IsGuard ? (IsFortress ? 2 : 1) : IsVeil ? (IsTimeStop ? 4 : 3) : 0; } }
         internal bool IsStrike
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "heat-seeking-missiles"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "heat-seeking-missiles"; } }
         internal bool IsPeek
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "peek-a-boo"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "peek-a-boo"; } }
         internal bool IsPeekBoom
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<PeekABoom>() != null); } }
         internal bool IsTargeted
@@ -61,9 +61,9 @@ namespace PeltaRio
         internal bool IsOrbital
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<OrbitalCannon>() != null); } }
         internal bool IsGroundZero
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "ground-zero-nuke"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "ground-zero-nuke"; } }
         internal bool IsRain
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) == "raining-bullets"; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) == "raining-bullets"; } }
         internal bool IsRainingDeath
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<RainingDeath>() != null); } }
         /// <summary>
@@ -84,7 +84,7 @@ namespace PeltaRio
         internal float BlastRadius
         { get { return 18f * (IsSupernova ? 1.3f : 1f); } }
         internal bool HasUltimate
-        { get { return UltimateEligibility.Owned(Data != null ? (Data.player as Player) : null) != null; } }
+        { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) != null; } }
 
         internal bool AliveInBattle
         {

@@ -446,7 +446,7 @@ namespace PeltaRio
                 UltimatePainter.RainFlyingBullet(mesh, shot.Position.x, shot.Position.y, 0.45f, Rain.Upgraded, shot.Motion.x, shot.Motion.y);
             }
             foreach (RainBarrage.Impact impact in Rain.Impacts) UltimatePainter.RainImpact(mesh, impact.Position.x, impact.Position.y, impact.Age, impact.Explosive, 1f);
-            foreach (ArtVertex v in mesh.Vertices) { ArtVertex u = v; vh.AddVert(new Vector3(u.X, u.Y), new Color(u.Color.R, u.Color.G, u.Color.B, u.Color.A), Vector2.zero); }
+            foreach (ArtVertex v in mesh.Vertices) vh.AddVert(new Vector3(v.X, v.Y), new Color(v.Color.R, v.Color.G, v.Color.B, v.Color.A), Vector2.zero);
             for (int i = 0; i < mesh.Indices.Count; i += 3) vh.AddTriangle(mesh.Indices[i], mesh.Indices[i + 1], mesh.Indices[i + 2]);
         }
         readonly ArtMesh mesh = new ArtMesh();

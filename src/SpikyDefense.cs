@@ -280,9 +280,8 @@ namespace PeltaRio
                 Rect r = RainBarrage.ScreenBounds();
                 UltimatePainter.FrozenField(mesh, r.xMin, r.xMax, r.yMin, r.yMax, owner.Timed.Remaining);
             }
-            foreach (ArtVertex source in mesh.Vertices)
+            foreach (ArtVertex v in mesh.Vertices)
             {
-                ArtVertex v = source;
                 vh.AddVert(new Vector3(v.X, v.Y), new Color(v.Color.R, v.Color.G, v.Color.B, v.Color.A), Vector2.zero);
             }
             // Indices are read in groups of three, so the painter must emit a multiple of three.

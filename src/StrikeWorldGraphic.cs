@@ -73,9 +73,8 @@ public sealed class StrikeWorldGraphic : MaskableGraphic
 
         foreach (ArtVertex vertex in mesh.Vertices)
         {
-            ArtVertex sealedVertex = vertex;
-            vh.AddVert(new Vector3(sealedVertex.X, sealedVertex.Y),
-                (Color32)new Color(sealedVertex.Color.R, sealedVertex.Color.G, sealedVertex.Color.B, sealedVertex.Color.A),
+            vh.AddVert(new Vector3(vertex.X, vertex.Y),
+                new Color(vertex.Color.R, vertex.Color.G, vertex.Color.B, vertex.Color.A),
                 Vector2.zero);
         }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Vector2 = UnityEngine.Vector2;
 
 namespace PeltaRio
 {
@@ -95,9 +94,8 @@ namespace PeltaRio
             // vertices are shifted to the rect centre, and the indices are read in groups of three
             // as triangles.
             vh.Clear();
-            foreach (ArtVertex source in mesh.Vertices)
+            foreach (ArtVertex vertex in mesh.Vertices)
             {
-                ArtVertex vertex = source;
                 vh.AddVert(new Vector3(vertex.X + rect.center.x, vertex.Y + rect.center.y), new Color(vertex.Color.R, vertex.Color.G, vertex.Color.B, vertex.Color.A), Vector2.zero);
             }
             for (int i = 0; i < mesh.Indices.Count; i += 3) vh.AddTriangle(mesh.Indices[i], mesh.Indices[i + 1], mesh.Indices[i + 2]);
@@ -204,8 +202,7 @@ namespace PeltaRio
             (template.transform as RectTransform).sizeDelta = new Vector2(500, 400);
             GameObject child = new GameObject("Animated reactor seal", typeof(RectTransform), typeof(UltimateGraphic));
             child.transform.SetParent(template.transform, false);
-            var layoutChild = child.transform as RectTransform;
-            Stretch(layoutChild);
+            Stretch(child.transform as RectTransform);
             child.GetComponent<UltimateGraphic>().Mode = UltimateGraphicMode.Card;
             Object.DontDestroyOnLoad(template);
             return template;

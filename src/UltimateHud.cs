@@ -131,9 +131,9 @@ namespace PeltaRio
             GameObject row = new GameObject("Ultimate meter", typeof(RectTransform), typeof(UltimateGraphic));
             row.transform.SetParent(transform, false);
             RectTransform rt = row.GetComponent<RectTransform>();
-            ((RectTransform)row.transform).anchorMin = ((RectTransform)row.transform).anchorMax = Vector2.zero;
-            ((RectTransform)row.transform).pivot = Vector2.zero;
-            ((RectTransform)row.transform).sizeDelta = new Vector2(355f, 106f);
+            rt.anchorMin = rt.anchorMax = Vector2.zero;
+            rt.pivot = Vector2.zero;
+            rt.sizeDelta = new Vector2(355f, 106f);
             UltimateGraphic graphic = row.GetComponent<UltimateGraphic>();
             graphic.Mode = UltimateGraphicMode.Hud;
             return new HudRow
@@ -151,10 +151,10 @@ namespace PeltaRio
             GameObject o = new GameObject("Meter label", typeof(RectTransform), typeof(Text));
             o.transform.SetParent(parent, false);
             RectTransform rt = o.GetComponent<RectTransform>();
-            ((RectTransform)o.transform).anchorMin = ((RectTransform)o.transform).anchorMax = Vector2.zero;
-            ((RectTransform)o.transform).pivot = Vector2.zero;
-            ((RectTransform)o.transform).anchoredPosition = pos;
-            ((RectTransform)o.transform).sizeDelta = size;
+            rt.anchorMin = rt.anchorMax = Vector2.zero;
+            rt.pivot = Vector2.zero;
+            rt.anchoredPosition = pos;
+            rt.sizeDelta = size;
             Text text = o.GetComponent<Text>();
             text.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
             text.fontSize = fontSize; text.fontStyle = style;

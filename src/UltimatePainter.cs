@@ -870,7 +870,7 @@ namespace PeltaRio
 			m.Clear(); m.Space(0f, 0f, radius, radius);
 			// hold stays at 1 until age 1 and fades to 0 by 2.7. After 2.8 the method returns with
 			// the mesh already cleared, so the blast leaves nothing.
-			float flash = age, hold = 1f - UMath.Smooth((flash - 1f) / 1.7f);
+			float hold = 1f - UMath.Smooth((age - 1f) / 1.7f);
 			Pigment violet = SupernovaPalette.Violet, pink = SupernovaPalette.Pink, white = SupernovaPalette.White;
 			if (age > 2.8f) return;
 			float core = UMath.Out(age / .6f);
@@ -887,7 +887,7 @@ namespace PeltaRio
 			}
 			// Four shock rings start 0.035 s apart and grow slightly slower one after another, so
 			// they spread out as they expand.
-			for (int i = 0; i < 4; i++) { float sh = UMath.Out((flash - i * .035f) / (.65f + i * .08f)); m.Ring(0, 0, .02f + sh * (1.03f + i * .055f), .008f + .022f * (1 - sh), (i % 2 == 0 ? white : violet).Alpha((1 - sh) * .85f), 0, 6.2831855f, 128); }
+			for (int i = 0; i < 4; i++) { float sh = UMath.Out((age - i * .035f) / (.65f + i * .08f)); m.Ring(0, 0, .02f + sh * (1.03f + i * .055f), .008f + .022f * (1 - sh), (i % 2 == 0 ? white : violet).Alpha((1 - sh) * .85f), 0, 6.2831855f, 128); }
 			for (int i = 0; i < 16; i++)
 			{
 				float a = i * (float)Math.PI * 2 / 16 + UMath.Noise(seed + i) * .12f, outer = (.3f + UMath.Noise(seed + i * 91) * .75f) * core;
@@ -897,14 +897,14 @@ namespace PeltaRio
 				{
 					float p = j / 5f, jagged = (UMath.Noise(seed + i * 33 + j) - .5f) * .12f * p;
 					float pointX = C(a) * outer * p - S(a) * jagged, pointY = S(a) * outer * p + C(a) * jagged;
-					m.Line(prevX, prevY, pointX, pointY, .003f + (1 - p) * .005f, (i % 3 == 0 ? white : pink).Alpha(hold * (1 - UMath.Sat(flash / 1.4f))));
+					m.Line(prevX, prevY, pointX, pointY, .003f + (1 - p) * .005f, (i % 3 == 0 ? white : pink).Alpha(hold * (1 - UMath.Sat(age / 1.4f))));
 					prevX = pointX; prevY = pointY;
 				}
 			}
 			// The 42 specks sit at seed-fixed angles, and their distance grows linearly with age.
-			for (int i = 0; i < 42; i++) { float a = UMath.Noise(seed + i * 713) * 6.2831855f, d = (.2f + UMath.Noise(seed + i * 97) * .8f) * (flash + .05f); m.Line(C(a) * d, S(a) * d, C(a) * (d - .025f), S(a) * (d - .025f), .004f, (i % 3 == 0 ? white : violet).Alpha(hold)); }
-			m.Ring(0, 0, .18f + core * .2f, .04f * (1 - UMath.Sat(flash / 1.5f)), violet.Alpha(hold), 0, 6.2831855f, 80);
-			m.Disc(0, 0, .16f + .12f * spark, .16f + .12f * spark, pink.Alpha(1 - UMath.Sat(flash / .7f)), 40); m.Disc(0, 0, .1f + .16f * spark, .1f + .16f * spark, white.Alpha(1 - UMath.Sat(flash / .35f)), 40);
+			for (int i = 0; i < 42; i++) { float a = UMath.Noise(seed + i * 713) * 6.2831855f, d = (.2f + UMath.Noise(seed + i * 97) * .8f) * (age + .05f); m.Line(C(a) * d, S(a) * d, C(a) * (d - .025f), S(a) * (d - .025f), .004f, (i % 3 == 0 ? white : violet).Alpha(hold)); }
+			m.Ring(0, 0, .18f + core * .2f, .04f * (1 - UMath.Sat(age / 1.5f)), violet.Alpha(hold), 0, 6.2831855f, 80);
+			m.Disc(0, 0, .16f + .12f * spark, .16f + .12f * spark, pink.Alpha(1 - UMath.Sat(age / .7f)), 40); m.Disc(0, 0, .1f + .16f * spark, .1f + .16f * spark, white.Alpha(1 - UMath.Sat(age / .35f)), 40);
 		}
 
 		static float C(float a) { return UMath.Cos(a); }
