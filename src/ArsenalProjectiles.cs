@@ -118,7 +118,7 @@ public sealed class ArsenalProjectiles : MaskableGraphic
             // line until a contact message corrects them.
             if (s.Alive) { if (Plugin.Authority) Advance(s, dt); else { s.Position += s.Direction * s.Speed * dt; } }
             SmokeStamp.Emit(s.Trail, old, s.Position, oldAge, s.Age, .65f, .025f, s.Id);
-            s.Trail.RemoveAll(p => s.Age - p.Born > .5f);
+            s.Trail.RemoveAll(p => s.Age - p.Born > ArsenalRules.TracerLife);
             // Rounds expire after 3 seconds, and the authority broadcasts that so every client
             // ends them at the same time.
             if (s.Alive && s.Age > 3f) { s.Alive = false; s.DeadAt = s.Age; if (Plugin.Authority) Plugin.BroadcastArsenalContact(s); }
@@ -275,7 +275,7 @@ public sealed class ArsenalProjectiles : MaskableGraphic
                 // trails.
                 if (mesh.Vertices.Count > 52000) break;
                 UltimatePainter.FlightSmoke(mesh, stamp.Position.x, stamp.Position.y, stamp.Direction.x, stamp.Direction.y,
-                    shot.Age - stamp.Born, .5f, stamp.Seed, false);
+                    shot.Age - stamp.Born, ArsenalRules.TracerLife, stamp.Seed, false);
             }
             if (!shot.Alive) continue;
             mesh.Line(shot.Position.x, shot.Position.y, shot.Position.x - shot.Direction.x * .25f, shot.Position.y - shot.Direction.y * .25f, .04f, UltimatePainter.Cream);

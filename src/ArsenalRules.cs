@@ -224,7 +224,7 @@ internal sealed class ArsenalState
         // the ammo is applied.
         if (newRelease) { c.State.Receive(0f, 0f, sequence); Start(c, tier == 2); }
         Sequence = sequence; LastSequence = sequence; LastRevision = revision;
-        Ammo = Mathf.Clamp(ammo, 0, tier == 2 ? 3 : 30);
+        Ammo = Mathf.Clamp(ammo, 0, tier == 2 ? ArsenalRules.RocketRounds : ArsenalRules.RifleRounds);
         Rocket = tier == 2;
         Active = Ammo > 0;
     }

@@ -80,9 +80,9 @@ namespace PeltaRio
         internal bool IsSupernova
         { get { return Data != null && Data.currentCards.Exists(c => c != null && c.GetComponent<GroundZeroSupernova>() != null); } }
         internal float CastDuration
-        { get { return IsRain ? 0.5f : IsSupernova ? 2f : 1f; } }
+        { get { return IsRain ? RainRules.CastTime : IsSupernova ? 2f : UltimateRules.Windup; } }
         internal float BlastRadius
-        { get { return 18f * (IsSupernova ? 1.3f : 1f); } }
+        { get { return UltimateRules.Radius * (IsSupernova ? 1.3f : 1f); } }
         internal bool HasUltimate
         { get { return UltimateEligibility.Owned(Data != null ? Data.player : null) != null; } }
 
@@ -299,10 +299,10 @@ namespace PeltaRio
             if(!__state) return; CharacterData d=__instance.GetComponent<CharacterData>(); if(d==null || !d.dead) return;
             UltimateController dead=UltimateController.Get(d.player); dead.State.Cancel();
             NukeWorldEffect.Cancel(dead);
-            Plugin.Award(d.player,10f);
+            Plugin.Award(d.player,UltimateRules.DeathCharge);
             // The killer's bonus is skipped when the final blow came from an ultimate, from the
             // victim itself, or from a teammate.
-            if(!dead.LastDamageWasUltimate && d.lastSourceOfDamage!=null && d.lastSourceOfDamage!=d.player && d.lastSourceOfDamage.teamID!=d.player.teamID) Plugin.Award(d.lastSourceOfDamage,5f);
+            if(!dead.LastDamageWasUltimate && d.lastSourceOfDamage!=null && d.lastSourceOfDamage!=d.player && d.lastSourceOfDamage.teamID!=d.player.teamID) Plugin.Award(d.lastSourceOfDamage,UltimateRules.FinalBlowCharge);
         }
     }
 
@@ -316,7 +316,7 @@ namespace PeltaRio
             CharacterData d = __instance.GetComponent<CharacterData>();
             UltimateController victim = UltimateController.Get(d.player);
             victim.State.Cancel(); NukeWorldEffect.Cancel(victim);
-            Plugin.Award(d.player, 10f);
+            Plugin.Award(d.player, UltimateRules.DeathCharge);
         }
     }
 

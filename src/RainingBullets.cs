@@ -26,7 +26,7 @@ namespace PeltaRio
         static AudioClip Clip(string name, RainSoundKind kind, int variation = 0, bool upgraded = false)
         {
             var samples = RainSoundDesign.Make(kind, variation, upgraded);
-            var clip = AudioClip.Create(name, samples.Length / 2, 2, 44100, false);
+            var clip = AudioClip.Create(name, samples.Length / 2, 2, RainSoundDesign.Rate, false);
             clip.SetData(samples, 0);
             return clip;
         }
@@ -163,8 +163,8 @@ namespace PeltaRio
             internal bool Spawned;
             internal bool InMaterial;
             internal int EventSequence, LastEvent;
-            internal Vector2 Motion { get { return InMaterial ? Velocity.normalized * 6f : Velocity; } }
-            internal float Drill = 7f;
+            internal Vector2 Motion { get { return InMaterial ? Velocity.normalized * RainRules.DrillSpeed : Velocity; } }
+            internal float Drill = RainRules.DrillBudget;
             internal bool Active = true;
             internal readonly HashSet<Collider2D> Materials = new HashSet<Collider2D>();
             internal readonly List<Vector2> Trail = new List<Vector2>();

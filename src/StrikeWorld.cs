@@ -10,9 +10,9 @@ namespace PeltaRio
         internal Rect Field;
         internal Vector2 Click;
         internal float Magazine;
-        internal float Radius = 6f;
+        internal float Radius = StrikeRules.MissileRadius;
         internal bool Orbital;
-        internal float Elapsed, LaunchAt = 0.75f;
+        internal float Elapsed, LaunchAt = StrikeRules.MissileWarning;
         internal float MaxRocketHealth;
         internal bool Launcher;
         internal Vector2 EntryPoint;
@@ -100,7 +100,7 @@ namespace PeltaRio
             // instance rather than creating a duplicate.
             StrikeWorld existing = Find(c, sequence); if (existing != null) return existing;
             StrikeWorld e = Start(c, RainBarrage.ScreenBounds(), point, 100f, false, age, health, point, aim, true);
-            e.Sequence = sequence; e.Radius = 9f;
+            e.Sequence = sequence; e.Radius = ArsenalRules.RocketRadius;
             e.LaunchAt = 0f; Missile projectile = e.Missiles[0]; projectile.Spawned = projectile.Alive = true;
             projectile.Position = e.EntryPoint + aim.normalized * ArsenalRules.RocketTravel(0f, age);
             projectile.LaunchDirection = aim.normalized;
@@ -129,8 +129,8 @@ namespace PeltaRio
             {
                 UpdateOwnerRemaining();
                 if (Plugin.Authority && dt > 0f) BeamDamage(before, Elapsed);
-                StrikeAudio.UpdateLoop(loop, Elapsed > .5f && Elapsed < 4.5f ? .34f : 0f, Click.x, dt);
-                if (before < .5f && Elapsed >= .5f) StrikeAudio.Open(Click);
+                StrikeAudio.UpdateLoop(loop, Elapsed > StrikeRules.OrbitalWarning && Elapsed < 4.5f ? .34f : 0f, Click.x, dt);
+                if (before < StrikeRules.OrbitalWarning && Elapsed >= StrikeRules.OrbitalWarning) StrikeAudio.Open(Click);
                 if (before < 4.5f && Elapsed >= 4.5f) StrikeAudio.Release(Click);
                 if (Elapsed > 5f) Destroy(gameObject); return;
             }
@@ -142,7 +142,7 @@ namespace PeltaRio
                     // A changed entry side restarts the 0.75 s warning and forces an immediate
                     // snapshot; if no entry is found, launch keeps being pushed at least 0.1 s
                     // ahead.
-                    if (inward != EntryDirection) { LaunchAt = Elapsed + .75f; sync = 0f; }
+                    if (inward != EntryDirection) { LaunchAt = Elapsed + StrikeRules.MissileWarning; sync = 0f; }
                     EntryPoint = entry; EntryDirection = inward;
                 }
                 else LaunchAt = Mathf.Max(LaunchAt, Elapsed + .1f);
@@ -159,10 +159,10 @@ namespace PeltaRio
                     // The search goal lies across the field along the launch axis, using the width
                     // for horizontal entries and the height for vertical ones, minus a 1.3 margin.
                     m.SearchGoal = m.Position + d * (Mathf.Abs(d.x) > .5f ? Field.width - 1.3f : Field.height - 1.3f);
-                    m.Health = MaxRocketHealth; m.Velocity = d * 9f; m.Alive = found;
+                    m.Health = MaxRocketHealth; m.Velocity = d * StrikeRules.SearchSpeed; m.Alive = found;
                     if (found) StrikeAudio.Launch(m.Position);
                 }
-                m.Trail.RemoveAll(p => Elapsed - p.Born > 1.6f);
+                m.Trail.RemoveAll(p => Elapsed - p.Born > ArsenalRules.MissileSmokeLife);
                 if (!m.Spawned || !m.Alive) continue;
                 Vector2 old = m.Position;
                 if (Plugin.Authority)
@@ -238,7 +238,7 @@ namespace PeltaRio
             float flight = m.Flight;
             m.Flight += dt;
             // Every missile self-destructs after 12 s of flight.
-            if (m.Flight >= 12f) { m.Alive = false; return; }
+            if (m.Flight >= StrikeRules.MissileLife) { m.Alive = false; return; }
             if (Launcher)
             {
                 m.Velocity = m.LaunchDirection * ArsenalRules.RocketSpeedAt(m.Flight);
@@ -283,18 +283,18 @@ namespace PeltaRio
             float before = Mathf.Atan2(m.Velocity.y, m.Velocity.x) * Mathf.Rad2Deg;
             float angle = Mathf.Atan2(desired.y, desired.x) * Mathf.Rad2Deg;
             RaycastHit2D blocked = Physics2D.CircleCastAll(m.Position, .4f, m.Velocity.normalized, 2.2f, Mask).FirstOrDefault(h => StrikeNavigation.Solid(h.collider));
-            float speed = locked ? 27f : 9f;
+            float speed = locked ? StrikeRules.LockedSpeed : StrikeRules.SearchSpeed;
             // Only unlocked missiles slow down near walls, from 9 down to 4 as the hit gets
             // closer, and steer away along the wall normal. Locked missiles fly at 27 and turn at
             // just 28 degrees per second, so they can be dodged.
             if (!locked && blocked.collider != null)
             {
-                speed = Mathf.Lerp(4f, 9f,
+                speed = Mathf.Lerp(4f, StrikeRules.SearchSpeed,
                     Mathf.Clamp01(blocked.distance / 2.2f));
                 Vector2 escape = (desired.normalized + blocked.normal * 1.3f);
                 angle = Mathf.Atan2(escape.y, escape.x) * Mathf.Rad2Deg;
             }
-            angle = Mathf.MoveTowardsAngle(before, angle, (locked ? 28f : 420f) * dt);
+            angle = Mathf.MoveTowardsAngle(before, angle, (locked ? StrikeRules.LockedTurn : StrikeRules.SearchTurn) * dt);
             m.Velocity = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad)) * speed;
             CollideAndMove(index, m, dt);
         }
@@ -373,7 +373,7 @@ namespace PeltaRio
                 if (b.max.x < Click.x - width || b.min.x > Click.x + width || b.max.y < Field.yMin || b.min.y > Field.yMax) continue;
                 // Damage is accumulated per player and delivered in batches every 0.1 s, with a
                 // final flush at 4.5 s, which keeps the number of damage calls low.
-                float amount = Magazine * .5f * StrikeRules.Exposure(from, to, p.transform.position.y, Field.yMin, Field.yMax);
+                float amount = Magazine * StrikeRules.OrbitalDps * StrikeRules.Exposure(from, to, p.transform.position.y, Field.yMin, Field.yMax);
                 pending.TryGetValue(p, out float pendingDamage);
                 pending[p] = pendingDamage + amount;
             }

@@ -53,7 +53,7 @@ public sealed class StrikeWorldGraphic : MaskableGraphic
                     // stops only this missile's trail.
                     if (mesh.Vertices.Count > 54000) break;
                     UltimatePainter.FlightSmoke(mesh, smoke.Position.x, smoke.Position.y, smoke.Direction.x,
-                        smoke.Direction.y, Effect.Elapsed - smoke.Born, 1.6f, smoke.Seed, true);
+                        smoke.Direction.y, Effect.Elapsed - smoke.Born, ArsenalRules.MissileSmokeLife, smoke.Seed, true);
                 }
 
                 if (!missile.Alive || !missile.Spawned) continue;

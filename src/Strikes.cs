@@ -22,7 +22,7 @@ internal static class StrikeAudio
         for (int i = 0; i < voices.Length; i++)
         {voices[i] = host.AddComponent<AudioSource>();voices[i].playOnAwake = false;voices[i].spatialBlend = 0f;}
         foreach (StrikeSoundKind k in Enum.GetValues(typeof(StrikeSoundKind)))
-        {var d = StrikeSoundDesign.Make(k);var c = AudioClip.Create("Strike / " + k, d.Length / 2, 2, 44100, false);
+        {var d = StrikeSoundDesign.Make(k);var c = AudioClip.Create("Strike / " + k, d.Length / 2, 2, RainSoundDesign.Rate, false);
             c.SetData(d, 0);clips[k] = c;}
         blast = RecordedAudio.Clip("missile-blast");}
     private static float Pan(float x)
@@ -275,7 +275,7 @@ internal static class StrikeSoundDesign
         if (kind == StrikeSoundKind.Warning) return RainSoundDesign.Make(RainSoundKind.Cast, 3, true);
         bool st = kind == StrikeSoundKind.Engine || kind == StrikeSoundKind.Beam;
         double seconds = st ? .5 : kind == StrikeSoundKind.Launch ? .55 : kind == StrikeSoundKind.Release ? .4 : .18;
-        int n = (int)(44100 * seconds); var data = new float[n * 2];
+        int n = (int)(RainSoundDesign.Rate * seconds); var data = new float[n * 2];
         // Seeded per kind, so every sound is identical across runs and clients.
         var rng = new System.Random(731 + (int)kind * 199);
         double white = 0, brown = 0, peak = 0;
@@ -283,7 +283,7 @@ internal static class StrikeSoundDesign
         for (int i = 0; i < 24; i++) { phase[i] = rng.NextDouble() * Math.PI * 2; freq[i] = 40 + rng.Next(kind == StrikeSoundKind.Beam ? 1600 : 650); }
         for (int i = 0; i < n; i++)
         {
-            double t = i / 44100.0, raw = rng.NextDouble() * 2 - 1;
+            double t = i / (double)RainSoundDesign.Rate, raw = rng.NextDouble() * 2 - 1;
             // The difference of two one-pole low-passes acts as a band-pass, giving hiss; raw
             // minus white keeps the high end, giving body.
             white += (raw - white) * .16; brown += (raw - brown) * .018; double hiss = white - brown, body = raw - white;

@@ -10,7 +10,7 @@ namespace PeltaRio
     public sealed class UltimateGraphic : MaskableGraphic
     {
         internal UltimateGraphicMode Mode;
-        internal float Radius = 18f;
+        internal float Radius = UltimateRules.Radius;
         internal float Clock;
         internal float Charge;
         internal float Casting;

@@ -105,18 +105,18 @@ namespace PeltaRio
                 // The first 4 seconds of an orbital strike's remaining time are the strike itself;
                 // anything above that is the warning countdown. Missiles use 13 seconds the same
                 // way.
-                if (ctrl.IsOrbital && ctrl.StrikeRemaining > 4f) { row.Percent.text = "WARNING"; row.Status.text = (ctrl.StrikeRemaining - 4f).ToString("0.0") + "s TO ORBITAL STRIKE"; }
+                if (ctrl.IsOrbital && ctrl.StrikeRemaining > StrikeRules.OrbitalLife) { row.Percent.text = "WARNING"; row.Status.text = (ctrl.StrikeRemaining - StrikeRules.OrbitalLife).ToString("0.0") + "s TO ORBITAL STRIKE"; }
                 if (ctrl.IsStrike && !ctrl.IsOrbital && ctrl.StrikeRemaining > 13f) { row.Percent.text = "WARNING"; row.Status.text = (ctrl.StrikeRemaining - 13f).ToString("0.0") + "s TO MISSILE LAUNCH"; }
                 if (ctrl.Targeting) { row.Percent.text = "TARGET"; row.Status.text = "CLICK / A · CANCEL: ESC / B"; }
                 if (ctrl.IsTimed && ctrl.State.Ready && !ctrl.Timed.Active) row.Status.text = "[" + key + "]  ACTIVATE";
                 // Each variant's full duration: variants 2 and below last 8s, 3 lasts 5s, any
                 // other 7s. At 6s remaining of an 8s variant the ring shows 1 - 6/8 = 0.25
                 // progress.
-                if (ctrl.Timed.Active) { row.Percent.text = ctrl.Timed.Remaining.ToString("0.0") + "s"; row.Status.text = "ABILITY ACTIVE"; row.Graphic.Casting = 1f - ctrl.Timed.Remaining / (ctrl.Timed.Variant <= 2 ? 8f : ctrl.Timed.Variant == 3 ? 5f : 7f); }
+                if (ctrl.Timed.Active) { row.Percent.text = ctrl.Timed.Remaining.ToString("0.0") + "s"; row.Status.text = "ABILITY ACTIVE"; row.Graphic.Casting = 1f - ctrl.Timed.Remaining / (ctrl.Timed.Variant <= 2 ? TimedRules.GuardDuration : ctrl.Timed.Variant == 3 ? TimedRules.VeilDuration : TimedRules.StopDuration); }
                 if (ctrl.IsArsenal && ctrl.State.Ready && !ctrl.Arsenal.Active) row.Status.text = "[" + key + "]  EQUIP";
                 // Rockets hold 3 shots and the gun 30; 15 of 30 rounds draws the ring at 50
                 // percent.
-                if (ctrl.Arsenal.Active) { row.Percent.text = ctrl.Arsenal.Ammo.ToString() + " / " + (ctrl.Arsenal.Rocket ? 3 : 30).ToString(); row.Status.text = "FIRE · [" + key + "] HOLSTER"; row.Graphic.Charge = 100f * ctrl.Arsenal.Ammo / (ctrl.Arsenal.Rocket ? 3 : 30); }
+                if (ctrl.Arsenal.Active) { row.Percent.text = ctrl.Arsenal.Ammo.ToString() + " / " + (ctrl.Arsenal.Rocket ? ArsenalRules.RocketRounds : ArsenalRules.RifleRounds).ToString(); row.Status.text = "FIRE · [" + key + "] HOLSTER"; row.Graphic.Charge = 100f * ctrl.Arsenal.Ammo / (ctrl.Arsenal.Rocket ? ArsenalRules.RocketRounds : ArsenalRules.RifleRounds); }
                 if (Time.unscaledTime < ctrl.AimErrorUntil) row.Status.text = ctrl.IsPeek ? "NO SAFE SPACE · TRY AGAIN" : "NO CLEAR EDGE · TRY AGAIN";
                 row.Percent.color = ctrl.State.Ready ? new Color(1f, 0.83f, 0.42f) : new Color(1f, 0.55f, 0.25f);
             }

@@ -129,7 +129,7 @@ namespace PeltaRio
 				if (phase > 1f && phase < 1.55f)
 				{
 					float t = (phase - 1f) / 0.55f;
-					m.Ring(-0.45f, 0.32f, 0.03f + t * 0.2f, 0.02f * (1f - t), Orange.Alpha(1f - t), 0f, 6.2831855f, 36);
+					m.Ring(-0.45f, 0.32f, 0.03f + t * 0.2f, 0.02f * (1f - t), Orange.Alpha(1f - t), 0f, UMath.Tau, 36);
 				}
 			}
 			// This wipe repaints the background from the left edge with width hw * reset. It grows
@@ -283,7 +283,7 @@ namespace PeltaRio
 				{
 					float x = lane * 0.23f + radial * 0.11f, y = radial * 0.23f;
 					if (armored) m.Polygon(new Pigment(0.045f, 0.11f, 0.13f, 1f), x, y, x + 0.15f, y + 0.1f, x + 0.3f, y, x + 0.15f, y - 0.1f);
-					else m.Ring(x + 0.018f * S(phase * 6.2831855f / 3f), y, 0.115f, 0.035f, new Pigment(0.14f, 0.23f, 0.09f, 1f), 0.1f, 2.5132742f, 26);
+					else m.Ring(x + 0.018f * S(phase * UMath.Tau / 3f), y, 0.115f, 0.035f, new Pigment(0.14f, 0.23f, 0.09f, 1f), 0.1f, 2.5132742f, 26);
 				}
 				float spawn = UMath.Smooth((phase - 0.55f) / 0.4f) * (1f - UMath.Smooth((phase - 1.85f) / 0.65f));
 				float cx = armored ? -0.19f : 0.17f, cy = armored ? -0.27f : -0.17f, eyeRing = armored ? 0.43f : 0.19f;
@@ -444,7 +444,7 @@ namespace PeltaRio
 				float burstY = -0.15f;
 				for (int i=0;i<11;i++){float a=i*(float)Math.PI*2f/11f,r=.5f+UMath.Noise(i*89)*.6f;m.Polygon(new Pigment(.29f,.065f,.06f,1),burstX,burstY,burstX+C(a)*r,burstY+S(a)*r,burstX+C(a+.21f)*r,burstY+S(a+.21f)*r);}
 				for (int i=0;i<8;i++){float a=i*(float)Math.PI*2f/8f,r=.35f+focus*.35f;m.Polygon(Cream.Alpha(focus*.7f),burstX+C(a)*.27f,burstY+S(a)*.27f,burstX+C(a)*r,burstY+S(a)*r,burstX+C(a+.1f)*r,burstY+S(a+.1f)*r);}
-				float faceR=.065f+focus*.36f,x=-.33f+focus*.48f,y=-.26f+focus*.25f;m.Ring(x,y,faceR+.04f,.012f,PeekPink.Alpha(1f-focus),0,6.2831855f,48);PeekFace(m,x,y,faceR,true,.025f*S(phase*6.2831855f/3f));
+				float faceR=.065f+focus*.36f,x=-.33f+focus*.48f,y=-.26f+focus*.25f;m.Ring(x,y,faceR+.04f,.012f,PeekPink.Alpha(1f-focus),0,UMath.Tau,48);PeekFace(m,x,y,faceR,true,.025f*S(phase*UMath.Tau/3f));
 			}
 			else
 			{
@@ -527,13 +527,13 @@ namespace PeltaRio
 			{
 				// The chevrons bob once per cast, because C(t * 2π) completes one cycle while t
 				// runs from 0 to 1.
-				float x = (i - 1) * .7f, top = 2.5f + (.5f - .5f * C(t * 6.2831855f)) * .6f - r * .45f;
+				float x = (i - 1) * .7f, top = 2.5f + (.5f - .5f * C(t * UMath.Tau)) * .6f - r * .45f;
 				m.Line(x - .25f, top + .25f, x, top, .09f, hue); m.Line(x, top, x + .25f, top + .25f, .09f, hue);
 				m.Line(x, top + .75f, x, top + .4f, .035f, Cream.Alpha(t));
 			}
 			// The closing ring appears only in the last fifth of the 0.5 s cast, where b runs from
 			// 0 to 1.
-			if (t > .8f) { float b = (t - .8f) * 5f; m.Ring(0f, 0f, 1.2f + b * .6f, .06f, Cream.Alpha(1f - b * .5f), 0f, 6.2831855f, 64); }
+			if (t > .8f) { float b = (t - .8f) * 5f; m.Ring(0f, 0f, 1.2f + b * .6f, .06f, Cream.Alpha(1f - b * .5f), 0f, UMath.Tau, 64); }
 		}
 		internal static void RainBullet(ArtMesh m, float x, float y, float size, bool upgraded, bool bright = false)
 		{
@@ -557,12 +557,12 @@ namespace PeltaRio
 			// radius and the stroke widths, and RainCard uses 0.1 to fit a card.
 			float u = UMath.Sat(age / .45f), radius = (upgraded ? 3.5f : .8f) * UMath.Out(u) * scale;
 			Pigment hue = upgraded ? Orange : Gold;
-			m.Ring(x, y, radius, (.025f + (1f - u) * .08f) * scale, hue.Alpha(1f - u), 0f, 6.2831855f, 48);
-			if (upgraded) for (int i = 0; i < 6; i++) { float a = i * 6.2831855f / 6f; m.Disc(x + C(a) * radius * .28f, y + S(a) * radius * .28f, radius * .22f, radius * .22f, Red.Alpha((1f - u) * .5f), 18); }
+			m.Ring(x, y, radius, (.025f + (1f - u) * .08f) * scale, hue.Alpha(1f - u), 0f, UMath.Tau, 48);
+			if (upgraded) for (int i = 0; i < 6; i++) { float a = i * UMath.Tau / 6f; m.Disc(x + C(a) * radius * .28f, y + S(a) * radius * .28f, radius * .22f, radius * .22f, Red.Alpha((1f - u) * .5f), 18); }
 			if (upgraded) m.Ring(x, y, radius * .7f, (.07f * (1 - u) + .015f) * scale, Cream.Alpha((1f - u) * .75f), .3f, 4.775221f, 48);
-			if (upgraded) for (int i = 0; i < 8; i++) { float a = i * 6.2831855f / 8f + .17f; m.Line(x + C(a) * radius * .55f, y + S(a) * radius * .55f, x + C(a) * radius * .95f, y + S(a) * radius * .95f, (.045f * (1 - u) + .012f) * scale, Orange.Alpha(1 - u)); }
+			if (upgraded) for (int i = 0; i < 8; i++) { float a = i * UMath.Tau / 8f + .17f; m.Line(x + C(a) * radius * .55f, y + S(a) * radius * .55f, x + C(a) * radius * .95f, y + S(a) * radius * .95f, (.045f * (1 - u) + .012f) * scale, Orange.Alpha(1 - u)); }
 			m.Disc(x, y, radius * .2f, radius * .2f, Cream.Alpha(1f - UMath.Sat(age / .2f)), 20);
-			for (int i = 0; i < 5; i++) { float a = i * 6.2831855f / 5f; m.Line(x + C(a) * radius * .4f, y + S(a) * radius * .4f, x + C(a) * radius * .7f, y + S(a) * radius * .7f, .025f, Cream.Alpha(1 - u)); }
+			for (int i = 0; i < 5; i++) { float a = i * UMath.Tau / 5f; m.Line(x + C(a) * radius * .4f, y + S(a) * radius * .4f, x + C(a) * radius * .7f, y + S(a) * radius * .7f, .025f, Cream.Alpha(1 - u)); }
 		}
 		internal static void RainIcon(ArtMesh m, float width, bool upgraded)
 		{
@@ -577,7 +577,7 @@ namespace PeltaRio
 			Pigment hue = SupernovaPalette.Violet;
 			float pulse = 0.5f + 0.5f * S(time * 9f);
 			m.Disc(0f, 0f, 1.15f, 1.15f, hue.Alpha(0.035f + 0.035f * pulse), 48);
-			m.Ring(0f, 0f, 1.05f + 0.04f * pulse, 0.035f, hue.Alpha(0.15f + 0.15f * pulse), 0f, 6.2831855f, 64);
+			m.Ring(0f, 0f, 1.05f + 0.04f * pulse, 0.035f, hue.Alpha(0.15f + 0.15f * pulse), 0f, UMath.Tau, 64);
 			for (int p = 0; p < 4; p++)
 			{
 				float a = time * 1.7f + p * (float)Math.PI * 2f / 4f;
@@ -627,7 +627,7 @@ namespace PeltaRio
 			{
 				float u = (time2 - 1.1f) / 1.4f;
 				if (upgraded) RainImpact(m, hw * .25f, -.3f, u * .45f, true, .1f);
-				else for (int i = 0; i < 3; i++) m.Ring(-hw * .2f + i * .22f, -.32f, .05f + u * .1f, .005f, Gold.Alpha(1 - u), 0, 6.2831855f, 40);
+				else for (int i = 0; i < 3; i++) m.Ring(-hw * .2f + i * .22f, -.32f, .05f + u * .1f, .005f, Gold.Alpha(1 - u), 0, UMath.Tau, 40);
 				m.Polygon(cloudColor.Alpha(1 - u), -hw / 2f, -.5f, hw / 2f, -.5f, hw / 2f, -.43f + u * .12f, -hw / 2f, -.28f - u * .1f);
 				m.Line(-hw / 2f, -.28f - u * .1f, hw / 2f, -.43f + u * .12f, .006f, rainColor.Alpha(1 - u));
 			}
@@ -776,8 +776,8 @@ namespace PeltaRio
 			// The time passed is ph * 4π / 47, so Missile's S(time * 47) becomes sin(ph * 4π).
 			// That makes six flicker cycles per 3 s loop, and the flicker continues without a jump
 			// at the wrap.
-			Missile(m, -hw * .3f + two, -.27f + two * .18f, .19f, .27f, ph > .8f && ph < 1.7f, ph * 6.2831855f * 2f / 47f);
-			Missile(m, -.03f + three, .04f + three * .3f, .44f, .28f, ph > .7f && ph < 1.7f, ph * 6.2831855f * 2f / 47f);
+			Missile(m, -hw * .3f + two, -.27f + two * .18f, .19f, .27f, ph > .8f && ph < 1.7f, ph * UMath.Tau * 2f / 47f);
+			Missile(m, -.03f + three, .04f + three * .3f, .44f, .28f, ph > .7f && ph < 1.7f, ph * UMath.Tau * 2f / 47f);
 			float foul = UMath.Smooth((ph - .6f) / .22f) * (1 - UMath.Smooth((ph - 1f) / .15f));
 			if (foul > 0) { m.Ring(.39f, .17f, .11f, .005f, Red.Alpha(foul), 0, 4.9008846f, 40); m.Line(.28f, .17f, .5f, .17f, .004f, Cream.Alpha(foul)); }
 			float arrive = UMath.Smooth((ph - 1.35f) / .35f) * (1 - UMath.Smooth((ph - 2.05f) / .65f));
@@ -844,7 +844,7 @@ namespace PeltaRio
 			{
 				float grow = UMath.Out((ph - 1.6f) / .9f);
 				for (int i = 0; i < 8; i++) { float a = i * (float)Math.PI * 2 / 8f; m.Polygon(white.Alpha(afterimage), .02f, y, C(a - .03f) * (.18f + grow * .7f), y + S(a - .03f) * (.18f + grow * .7f), C(a + .03f) * (.18f + grow * .7f), y + S(a + .03f) * (.18f + grow * .7f)); }
-				m.Ring(.02f, y, .06f + grow * .65f, .012f, white.Alpha(afterimage), 0, 6.2831855f, 80);
+				m.Ring(.02f, y, .06f + grow * .65f, .012f, white.Alpha(afterimage), 0, UMath.Tau, 80);
 				m.Disc(.02f, y, .045f + afterimage * .08f, .045f + afterimage * .08f, white, 40);
 			}
 			else m.Disc(.02f, y, .018f, .018f, pink, 40);
@@ -857,11 +857,11 @@ namespace PeltaRio
 			m.Clear(); m.Space(0f, 0f, radius, radius);
 			float p = UMath.Sat(progress); Pigment violet = SupernovaPalette.Violet, pink = SupernovaPalette.Pink;
 			m.Disc(0f, 0f, 1f, 1f, violet.Alpha(.05f + .08f * p), 96);
-			m.Ring(0f, 0f, 1f, .008f, violet, 0f, 6.2831855f, 128);
-			m.Ring(0f, 0f, .98f, .012f, pink, (float)Math.PI * .5f, -6.2831855f * p, 128);
-			for (int i = 0; i < 6; i++) { float a = i * 6.2831855f / 6f + p * p * 2.6f, t = .72f * (1 - UMath.Frac(p * 1.5f + i / 6f)) + .12f; m.Ring(0, 0, t, .008f, violet.Alpha(.5f), a, 1.3f, 80); m.Line(C(a) * .75f, S(a) * .75f, C(a + .27f) * (.22f + .05f * C(p * 20f)), S(a + .27f) * (.22f + .05f * C(p * 20f)), .005f, pink.Alpha(p * .65f)); }
+			m.Ring(0f, 0f, 1f, .008f, violet, 0f, UMath.Tau, 128);
+			m.Ring(0f, 0f, .98f, .012f, pink, (float)Math.PI * .5f, -UMath.Tau * p, 128);
+			for (int i = 0; i < 6; i++) { float a = i * UMath.Tau / 6f + p * p * 2.6f, t = .72f * (1 - UMath.Frac(p * 1.5f + i / 6f)) + .12f; m.Ring(0, 0, t, .008f, violet.Alpha(.5f), a, 1.3f, 80); m.Line(C(a) * .75f, S(a) * .75f, C(a + .27f) * (.22f + .05f * C(p * 20f)), S(a + .27f) * (.22f + .05f * C(p * 20f)), .005f, pink.Alpha(p * .65f)); }
 			m.Disc(0, 0, .15f + .03f * p, .15f + .03f * p, violet.Alpha(.13f + .15f * p), 40);
-			m.Ring(0, 0, .12f, .012f, pink.Alpha(.6f + .4f * p), 0, 6.2831855f, 80); m.Disc(0, 0, .075f + .01f * S(p * 36), .075f + .01f * S(p * 36), SupernovaPalette.Ink, 40);
+			m.Ring(0, 0, .12f, .012f, pink.Alpha(.6f + .4f * p), 0, UMath.Tau, 80); m.Disc(0, 0, .075f + .01f * S(p * 36), .075f + .01f * S(p * 36), SupernovaPalette.Ink, 40);
 			for (int i=0;i<12;i++){float a=i*(float)Math.PI*2/12;m.Polygon(violet.Alpha(.5f),C(a)*.92f,S(a)*.92f,C(a-.02f)*.96f,S(a-.02f)*.96f,C(a+.02f)*.96f,S(a+.02f)*.96f);}
 		}
 
@@ -887,7 +887,7 @@ namespace PeltaRio
 			}
 			// Four shock rings start 0.035 s apart and grow slightly slower one after another, so
 			// they spread out as they expand.
-			for (int i = 0; i < 4; i++) { float sh = UMath.Out((age - i * .035f) / (.65f + i * .08f)); m.Ring(0, 0, .02f + sh * (1.03f + i * .055f), .008f + .022f * (1 - sh), (i % 2 == 0 ? white : violet).Alpha((1 - sh) * .85f), 0, 6.2831855f, 128); }
+			for (int i = 0; i < 4; i++) { float sh = UMath.Out((age - i * .035f) / (.65f + i * .08f)); m.Ring(0, 0, .02f + sh * (1.03f + i * .055f), .008f + .022f * (1 - sh), (i % 2 == 0 ? white : violet).Alpha((1 - sh) * .85f), 0, UMath.Tau, 128); }
 			for (int i = 0; i < 16; i++)
 			{
 				float a = i * (float)Math.PI * 2 / 16 + UMath.Noise(seed + i) * .12f, outer = (.3f + UMath.Noise(seed + i * 91) * .75f) * core;
@@ -902,8 +902,8 @@ namespace PeltaRio
 				}
 			}
 			// The 42 specks sit at seed-fixed angles, and their distance grows linearly with age.
-			for (int i = 0; i < 42; i++) { float a = UMath.Noise(seed + i * 713) * 6.2831855f, d = (.2f + UMath.Noise(seed + i * 97) * .8f) * (age + .05f); m.Line(C(a) * d, S(a) * d, C(a) * (d - .025f), S(a) * (d - .025f), .004f, (i % 3 == 0 ? white : violet).Alpha(hold)); }
-			m.Ring(0, 0, .18f + core * .2f, .04f * (1 - UMath.Sat(age / 1.5f)), violet.Alpha(hold), 0, 6.2831855f, 80);
+			for (int i = 0; i < 42; i++) { float a = UMath.Noise(seed + i * 713) * UMath.Tau, d = (.2f + UMath.Noise(seed + i * 97) * .8f) * (age + .05f); m.Line(C(a) * d, S(a) * d, C(a) * (d - .025f), S(a) * (d - .025f), .004f, (i % 3 == 0 ? white : violet).Alpha(hold)); }
+			m.Ring(0, 0, .18f + core * .2f, .04f * (1 - UMath.Sat(age / 1.5f)), violet.Alpha(hold), 0, UMath.Tau, 80);
 			m.Disc(0, 0, .16f + .12f * spark, .16f + .12f * spark, pink.Alpha(1 - UMath.Sat(age / .7f)), 40); m.Disc(0, 0, .1f + .16f * spark, .1f + .16f * spark, white.Alpha(1 - UMath.Sat(age / .35f)), 40);
 		}
 
@@ -914,7 +914,7 @@ namespace PeltaRio
 		{
 			// Three 60° arcs set 120° apart. With the thick stroke at 0.62 times the radius, they
 			// read as solid blades.
-			for (int i = 0; i < 3; i++) m.Ring(x, y, radius, radius * .62f, color, rotation + i * 6.2831855f / 3f + .2f, 1.0471976f, 60);
+			for (int i = 0; i < 3; i++) m.Ring(x, y, radius, radius * .62f, color, rotation + i * UMath.Tau / 3f + .2f, 1.0471976f, 60);
 			m.Disc(x, y, radius * .23f, radius * .23f, color, 24);
 		}
 
@@ -928,7 +928,7 @@ namespace PeltaRio
 			for (int i = -7; i <= 7; i++) { float x = i * .19f; m.Polygon(Plate.Alpha(.6f), x - .35f, -.6f, x - .28f, -.6f, x + .25f, .6f, x + .18f, .6f); }
 			for (int i = 0; i < 16; i++)
 			{
-				float a = i * 6.2831855f / 16f, r = .46f;
+				float a = i * UMath.Tau / 16f, r = .46f;
 				m.Line(C(a) * r, .04f + S(a) * r, C(a) * (r + .025f), .04f + S(a) * (r + .025f), .004f, Brass.Alpha(.5f));
 			}
 			// The petals open over ph 3.2 to 3.9 and close between 7.4 and 9.6. charge drops away
@@ -938,19 +938,19 @@ namespace PeltaRio
 			float burst = UMath.Sat((ph - 3.9f) / .6f);
 			// The flash runs only over ph 3.9 to 4.5, fading as burst goes from 0 to 1.
 			float flash = ph >= 3.9f && ph < 4.5f ? 1f - burst : 0f;
-			float cy = .045f, spin = .12f * S(ph * 6.2831855f / 9.6f);
+			float cy = .045f, spin = .12f * S(ph * UMath.Tau / 9.6f);
 			m.Ring(0f, cy, .4f, .003f, Brass, -.5f, 4.6f, 80);
 			m.Ring(0f, cy, .375f, .014f, Plate, 1.5f, 4.5f, 80);
-			m.Ring(0f, cy, .36f - charge * .014f, .008f, Orange.Alpha(.75f), spin, 6.2831855f, 80);
+			m.Ring(0f, cy, .36f - charge * .014f, .008f, Orange.Alpha(.75f), spin, UMath.Tau, 80);
 			m.Disc(0f, cy, .333f, .333f, new Pigment(.025f, .028f, .04f, 1f), 40);
-			m.Ring(0f, cy, .322f, .021f, Brass.Alpha(.45f), 0f, 6.2831855f, 80);
-			for (int i = 0; i < 28; i++) { float a = i * 6.2831855f / 28f; m.Line(C(a) * .3f, cy + S(a) * .3f, C(a) * .285f, cy + S(a) * .285f, .003f, (i % 7 == 0 ? Gold : Brass).Alpha(.8f)); }
+			m.Ring(0f, cy, .322f, .021f, Brass.Alpha(.45f), 0f, UMath.Tau, 80);
+			for (int i = 0; i < 28; i++) { float a = i * UMath.Tau / 28f; m.Line(C(a) * .3f, cy + S(a) * .3f, C(a) * .285f, cy + S(a) * .285f, .003f, (i % 7 == 0 ? Gold : Brass).Alpha(.8f)); }
 			m.Disc(0f, cy, .1f + open * .045f + flash * .045f, .1f + open * .045f + flash * .045f, Red, 40);
 			m.Disc(0f, cy, .06f + open * .05f, .06f + open * .05f, Orange, 40);
 			m.Disc(0f, cy, .022f + open * .04f + flash * .06f, .022f + open * .04f + flash * .06f, Cream, 40);
 			for (int i = 0; i < 3; i++)
 			{
-				float a = i * 6.2831855f / 3f + .45f, spread = open * .11f;
+				float a = i * UMath.Tau / 3f + .45f, spread = open * .11f;
 				float px = C(a) * spread, py = cy + S(a) * spread, a0 = a - .48f, a1 = a + .48f;
 				m.Polygon(new Pigment(.25f, .18f, .18f, 1f), px + C(a0) * .14f, py + S(a0) * .14f, px + C(a0) * .27f, py + S(a0) * .27f, px + C(a1) * .27f, py + S(a1) * .27f, px + C(a1) * .14f, py + S(a1) * .14f);
 				m.Line(px + C(a0) * .14f, py + S(a0) * .14f, px + C(a1) * .14f, py + S(a1) * .14f, .008f, Gold);
@@ -960,7 +960,7 @@ namespace PeltaRio
 			Trefoil(m, 0f, cy, .108f, Dark.Alpha(1f - open));
 			if (flash > 0f)
 			{
-				m.Ring(0f, cy, .17f + burst * .55f, .018f * (1f - burst) + .002f, Cream.Alpha(flash), 0f, 6.2831855f, 80);
+				m.Ring(0f, cy, .17f + burst * .55f, .018f * (1f - burst) + .002f, Cream.Alpha(flash), 0f, UMath.Tau, 80);
 				m.Line(-hw / 2f, cy, hw / 2f, cy, .006f * flash, Cream.Alpha(flash * .8f));
 			}
 			m.Ring(0f, cy, .42f, .004f, Gold.Alpha(.75f), -.7f + spin, .45f, 80);
@@ -975,8 +975,8 @@ namespace PeltaRio
 			m.Clear(); m.Space(0f, 0f, radius, radius);
 			float p = UMath.Sat(progress);
 			m.Disc(0f, 0f, 1f, 1f, Red.Alpha(.065f + p * .07f), 96);
-			m.Ring(0f, 0f, 1f, .008f, Red.Alpha(.9f), 0f, 6.2831855f, 128);
-			m.Ring(0f, 0f, .972f, .012f, Gold.Alpha(.8f), 1.5707964f, -p * 6.2831855f, 128);
+			m.Ring(0f, 0f, 1f, .008f, Red.Alpha(.9f), 0f, UMath.Tau, 128);
+			m.Ring(0f, 0f, .972f, .012f, Gold.Alpha(.8f), 1.5707964f, -p * UMath.Tau, 128);
 			for (int i = 0; i < 3; i++)
 			{
 				// Three rings shrink inward and wrap, offset by a third of a cycle each. The 1.45
@@ -986,10 +986,10 @@ namespace PeltaRio
 			}
 			for (int i = 0; i < 24; i++)
 			{
-				float a = i * 6.2831855f / 24f, outer = .915f, depth = .018f + .025f * p;
+				float a = i * UMath.Tau / 24f, outer = .915f, depth = .018f + .025f * p;
 				m.Polygon(Red.Alpha(.4f + .4f * p), C(a) * (outer - depth), S(a) * (outer - depth), C(a - .018f) * outer, S(a - .018f) * outer, C(a + .018f) * outer, S(a + .018f) * outer);
 			}
-			m.Ring(0f, 0f, .15f - .04f * p, .006f, Cream.Alpha(.5f + .4f * p), 0f, 6.2831855f, 80);
+			m.Ring(0f, 0f, .15f - .04f * p, .006f, Cream.Alpha(.5f + .4f * p), 0f, UMath.Tau, 80);
 			Trefoil(m, 0f, 0f, .075f, Red.Alpha(.8f));
 		}
 
@@ -1006,20 +1006,20 @@ namespace PeltaRio
 				float local = t - wave * .07f;
 				if (local < 0f || local > .9f) continue;
 				float grow = UMath.Out(local / .9f), alpha = (1f - grow) * .9f;
-				m.Ring(0f, 0f, .04f + grow * (1.05f + wave * .12f), .012f + .035f * (1f - grow), (wave == 0 ? Cream : Orange).Alpha(alpha), 0f, 6.2831855f, 128);
-				for (int i = 0; i < 8; i++) m.Ring(0f, 0f, .12f + grow * 1.18f, .012f * (1f - grow) + .002f, Gold.Alpha(alpha * .7f), i * 6.2831855f / 8f + wave * .2f, .23f, 80);
+				m.Ring(0f, 0f, .04f + grow * (1.05f + wave * .12f), .012f + .035f * (1f - grow), (wave == 0 ? Cream : Orange).Alpha(alpha), 0f, UMath.Tau, 128);
+				for (int i = 0; i < 8; i++) m.Ring(0f, 0f, .12f + grow * 1.18f, .012f * (1f - grow) + .002f, Gold.Alpha(alpha * .7f), i * UMath.Tau / 8f + wave * .2f, .23f, 80);
 			}
 			float core = UMath.Out(t / .13f), fire = 1f - UMath.Smooth((t - .14f) / .7f);
 			if (fire > 0f)
 			{
 				for (int i = 0; i < 18; i++)
 				{
-					float a = i * 6.2831855f / 18f + UMath.Noise(seed + i) * .12f, reach = (.36f + UMath.Noise(seed + i * 43) * .38f) * core;
+					float a = i * UMath.Tau / 18f + UMath.Noise(seed + i) * .12f, reach = (.36f + UMath.Noise(seed + i * 43) * .38f) * core;
 					m.Polygon(Red.Alpha(fire * .85f), 0f, 0f, C(a - .13f) * reach * .55f, S(a - .13f) * reach * .55f, C(a) * reach, S(a) * reach, C(a + .13f) * reach * .55f, S(a + .13f) * reach * .55f);
 				}
 				for (int i = 0; i < 7; i++)
 				{
-					float a = i * 6.2831855f / 7f, n = UMath.Noise(seed + 62 + i);
+					float a = i * UMath.Tau / 7f, n = UMath.Noise(seed + 62 + i);
 					m.Disc(C(a) * .16f * core, S(a) * .15f * core, (.17f + n * .06f) * core, (.15f + n * .06f) * core, Orange.Alpha(fire * .88f), 28);
 				}
 				m.Disc(0f, 0f, .24f * core, .21f * core, Gold.Alpha(fire), 40);
@@ -1058,7 +1058,7 @@ namespace PeltaRio
 			}
 			for (int i = 0; i < 46; i++)
 			{
-				float n = UMath.Noise(seed + i * 173), a = UMath.Noise(seed + i * 31 + 90) * 6.2831855f, speed = .25f + n * .72f;
+				float n = UMath.Noise(seed + i * 173), a = UMath.Noise(seed + i * 31 + 90) * UMath.Tau, speed = .25f + n * .72f;
 				// Each spark keeps a seed-fixed life of 0.65 to 2.1 s and is skipped once t passes
 				// it.
 				float vx = C(a) * speed, vy = Math.Abs(S(a)) * speed + .12f, life = .65f + UMath.Noise(seed + i * 83) * 1.45f;
@@ -1086,27 +1086,27 @@ namespace PeltaRio
 			m.Line(left + 14f, bottom + 1f, left + w - 16f, bottom + 1f, 1f, trim.Alpha(.35f));
 			float cx = left + 54f, cy = 0f, ring = 36f;
 			m.Disc(cx, cy, 31f, 31f, Plate, 40);
-			m.Ring(cx, cy, ring, 3.5f, Brass.Alpha(.45f), 0f, 6.2831855f, 100);
+			m.Ring(cx, cy, ring, 3.5f, Brass.Alpha(.45f), 0f, UMath.Tau, 100);
 			// Charge is on a 0 to 100 scale, so 40 fills 0.4 of the ring. A ready state always
 			// shows a full ring, whatever the charge.
 			float fill = ready ? 1f : UMath.Sat(charge / 100f);
-			m.Ring(cx, cy, ring, 3.5f, ready ? Gold : Orange, 1.5707964f, -6.2831855f * fill, 100);
+			m.Ring(cx, cy, ring, 3.5f, ready ? Gold : Orange, 1.5707964f, -UMath.Tau * fill, 100);
 			for (int i = 0; i < 24; i++)
 			{
-				float a = i * 6.2831855f / 24f, outer = i % 6 == 0 ? 46f : 44f;
+				float a = i * UMath.Tau / 24f, outer = i % 6 == 0 ? 46f : 44f;
 				m.Line(cx + C(a) * 41f, S(a) * 41f, cx + C(a) * outer, S(a) * outer, 1f, Brass.Alpha(.65f));
 			}
 			Trefoil(m, cx, cy, 20f, ready ? Cream : Orange.Alpha(.65f + fill * .35f), -.1f);
 			if (ready)
 			{
 				float pulse = .5f + .5f * S(time * 3.2f);
-				m.Ring(cx, cy, 48f + pulse, 1f, Gold.Alpha(.2f + .25f * pulse), 0f, 6.2831855f, 80);
+				m.Ring(cx, cy, 48f + pulse, 1f, Gold.Alpha(.2f + .25f * pulse), 0f, UMath.Tau, 80);
 				m.Ring(cx, cy, 43f, 1.4f, Cream, time * .65f, .55f, 80);
 				m.Polygon(Gold, left + w - 20f, bottom + h - 16f, left + w - 13f, bottom + h - 16f, left + w - 13f, bottom + h - 9f);
 			}
 			// The casting ring is drawn only while casting is above 0, and its length is clamped
 			// to one full turn.
-			if (casting > 0f) m.Ring(cx, cy, 29f, 4f, Red, 1.5707964f, -6.2831855f * UMath.Sat(casting), 100);
+			if (casting > 0f) m.Ring(cx, cy, 29f, 4f, Red, 1.5707964f, -UMath.Tau * UMath.Sat(casting), 100);
 			m.Line(left + 108f, bottom + 20f, left + 108f, bottom + h - 20f, 1f, Brass.Alpha(.6f));
 			m.Rect(left + 122f, bottom + 17f, 20f, 2f, ready ? Gold : Red);
 		}

@@ -265,7 +265,7 @@ namespace PeltaRio
             {
                 if (!c.State.Begin(0f)) return;
                 int variant = c.TimedVariant;
-                c.Timed.Start(c, variant, variant <= 2 ? 8f : variant == 3 ? 5f : 7f, c.State.CastSequence);
+                c.Timed.Start(c, variant, variant <= 2 ? TimedRules.GuardDuration : variant == 3 ? TimedRules.VeilDuration : TimedRules.StopDuration, c.State.CastSequence);
                 SendTimed(c);
                 Sync(c);
                 return;
@@ -646,7 +646,7 @@ namespace PeltaRio
                 {
                     c.LastStarted = stamp;
                     float age = Age(Convert.ToInt32(data[5]));
-                    c.State.Receive(0f, Mathf.Max(0f, 0.5f - age), stamp);
+                    c.State.Receive(0f, Mathf.Max(0f, RainRules.CastTime - age), stamp);
                     RainCastEffect.Show(c, age);
                     return;
                 }
