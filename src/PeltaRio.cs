@@ -238,7 +238,7 @@ namespace PeltaRio
     }
 
     [HarmonyPatch(typeof(CharacterStatModifiers), "GetSlow")]
-    static class NukeWindupSlow
+    static class DebuffSlow
     {
         static void Postfix(CharacterStatModifiers __instance, ref float __result)
         {

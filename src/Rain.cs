@@ -65,23 +65,23 @@ namespace PeltaRio
             double length = kind == RainSoundKind.Cast ? .50 : kind == RainSoundKind.Explosion ? .65 : kind == RainSoundKind.Drill ? .40 : .18;
             int n = (int)(Rate * length), state = 17077 + variation * 997 + (int)kind * 3109;
             float[] data = new float[n * 2]; System.Random random = new System.Random(state);
-            Filter osdFilter = new Filter(1100, true), mouth = new Filter(7200), body = new Filter(kind == RainSoundKind.Explosion ? 1800 : 500), boom = new Filter(kind == RainSoundKind.Explosion ? 180 : 120, true), cutter = new Filter(2600, true), chip = new Filter(9500), dcA = new Filter(28, true), dcB = new Filter(28, true);
+            Filter highPass = new Filter(1100, true), mouth = new Filter(7200), body = new Filter(kind == RainSoundKind.Explosion ? 1800 : 500), boom = new Filter(kind == RainSoundKind.Explosion ? 180 : 120, true), cutter = new Filter(2600, true), chip = new Filter(9500), dcA = new Filter(28, true), dcB = new Filter(28, true);
             // 24 partials with random phase and a pitch from 55 to 754 for the drill voice, drawn
             // before the loop so the noise sequence stays reproducible.
             double peak = 0, lp = 0; double[] phase = new double[24]; int[] tone = new int[24]; for (int i = 0; i < 24; i++) { phase[i] = random.NextDouble() * 6.2831853; tone[i] = 55 + random.Next(700); }
             for (int k = 0; k < n; k++)
             {
-                double t = k / (double)Rate, core = random.NextDouble() * 2 - 1, high = mouth.Run(osdFilter.Run(core)), low = boom.Run(body.Run(core)), cut = chip.Run(cutter.Run(core));
+                double t = k / (double)Rate, core = random.NextDouble() * 2 - 1, high = mouth.Run(highPass.Run(core)), low = boom.Run(body.Run(core)), cut = chip.Run(cutter.Run(core));
                 double l = 0, r = 0, randomness = 0;
                 if (kind == RainSoundKind.Cast)
                 {
-                    double magic = Math.Pow(Math.Min(1, t / .43), 1.8), gate = t < .455 ? 1 : Math.Max(0, (.477 - t) / .022);
+                    double swell = Math.Pow(Math.Min(1, t / .43), 1.8), gate = t < .455 ? 1 : Math.Max(0, (.477 - t) / .022);
                     // One-pole lowpass whose cutoff rises from 600 to 4800 Hz as the swell grows.
-                    double smooth = 1 - Math.Exp(-2 * Math.PI * (600 + magic * 4200) / Rate); lp += (core - lp) * smooth;
-                    l = (core - lp) * magic * .13 * gate;
+                    double smooth = 1 - Math.Exp(-2 * Math.PI * (600 + swell * 4200) / Rate); lp += (core - lp) * smooth;
+                    l = (core - lp) * swell * .13 * gate;
                     foreach (double d in new[] {0, .115, .255, .375}) { double q = t - d; if (q >= 0 && q <= .09) l += (high * .28 + Math.Sin(2 * Math.PI * (1250 * q + 2700 * q * q)) * .10) * Math.Exp(-q * 65) * (1 - Math.Exp(-q * 1800)); }
                     r = .12 * Math.Sin(2 * Math.PI * 62 * t) * Math.Exp(-t * 22) + .10 * Math.Sin(2 * Math.PI * 78 * t) * Math.Exp(-Math.Pow((t - .385) / .038, 2));
-                    randomness = cut * magic * .035 * gate; if (upgraded) l += low * .14 * magic * gate;
+                    randomness = cut * swell * .035 * gate; if (upgraded) l += low * .14 * swell * gate;
                 }
                 else if (kind == RainSoundKind.Drill)
                 {

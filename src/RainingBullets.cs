@@ -228,7 +228,7 @@ namespace PeltaRio
         {
             if (WorldFreeze.Active) return;
             // A match scene or duel may destroy the character while cosmetic
-            // fall time is still pending; never dereference that destroyed mob.
+            // fall time is still pending; never dereference that destroyed character.
             if (Owner == null || Owner.Data == null || (!Plugin.Battle && (!GM_Test.instance || !GM_Test.instance.gameObject.activeInHierarchy)) || (CardChoice.instance != null && CardChoice.instance.IsPicking)) { UnityEngine.Object.Destroy(gameObject); return; }
             float delta = Plugin.ActiveDelta;
             float oldElapsed = elapsed;

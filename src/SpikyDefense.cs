@@ -208,13 +208,13 @@ namespace PeltaRio
                 canvas.sortingOrder = renderer.sortingOrder + 300;
             }
             root.GetComponent<RectTransform>().sizeDelta = new Vector2(250f, 200f);
-            GameObject gameObject = new GameObject("Live ultimate silhouette", typeof(RectTransform), typeof(GuardVeilEffect));
-            gameObject.transform.SetParent(root.transform, false);
-            UltimateArtTemplate.Stretch(gameObject.transform as RectTransform);
-            gameObject.GetComponent<GuardVeilEffect>().owner = c;
+            GameObject overlay = new GameObject("Live ultimate silhouette", typeof(RectTransform), typeof(GuardVeilEffect));
+            overlay.transform.SetParent(root.transform, false);
+            UltimateArtTemplate.Stretch(overlay.transform as RectTransform);
+            overlay.GetComponent<GuardVeilEffect>().owner = c;
             // Records which run this overlay belongs to, so a later activation makes it stale even
             // while Timed.Active stays true.
-            gameObject.GetComponent<GuardVeilEffect>().sequence = c.Timed.LastStarted;
+            overlay.GetComponent<GuardVeilEffect>().sequence = c.Timed.LastStarted;
         }
 
         protected override void Awake()

@@ -265,7 +265,7 @@ internal static class StrikeRules
         if (t < 0 || t > 4) low = high = top;
     }
     internal static float MissileDamage(float magazine, float distance, float radius) =>
-        distance <= radius ? magazine * MissileWarning * (1 - .9f * UltimateRules.Clamp(distance / radius, 0f, 1f)) : 0f;
+        distance <= radius ? magazine * .75f * (1 - .9f * UltimateRules.Clamp(distance / radius, 0f, 1f)) : 0f;
 }
 
 internal static class StrikeSoundDesign
@@ -273,8 +273,8 @@ internal static class StrikeSoundDesign
     internal static float[] Make(StrikeSoundKind kind)
     {
         if (kind == StrikeSoundKind.Warning) return RainSoundDesign.Make(RainSoundKind.Cast, 3, true);
-        bool st = kind == StrikeSoundKind.Engine || kind == StrikeSoundKind.Beam;
-        double seconds = st ? .5 : kind == StrikeSoundKind.Launch ? .55 : kind == StrikeSoundKind.Release ? .4 : .18;
+        bool looping = kind == StrikeSoundKind.Engine || kind == StrikeSoundKind.Beam;
+        double seconds = looping ? .5 : kind == StrikeSoundKind.Launch ? .55 : kind == StrikeSoundKind.Release ? .4 : .18;
         int n = (int)(RainSoundDesign.Rate * seconds); var data = new float[n * 2];
         // Seeded per kind, so every sound is identical across runs and clients.
         var rng = new System.Random(731 + (int)kind * 199);
@@ -288,7 +288,7 @@ internal static class StrikeSoundDesign
             // minus white keeps the high end, giving body.
             white += (raw - white) * .16; brown += (raw - brown) * .018; double hiss = white - brown, body = raw - white;
             double c = 0, whoosh = 0, sway = 0;
-            if (st)
+            if (looping)
             {
                 // For looping kinds, each frequency is divided by the clip length, so every
                 // partial completes whole cycles and the loop seam is continuous.
@@ -317,7 +317,7 @@ internal static class StrikeSoundDesign
             }
             // Loops get no fade so they join seamlessly; one-shots get a 2 ms attack and 15 ms
             // release to avoid clicks.
-            double fade = st ? 1 : Math.Min(1, t / .002) * Math.Min(1, (seconds - t) / .015);
+            double fade = looping ? 1 : Math.Min(1, t / .002) * Math.Min(1, (seconds - t) / .015);
             double left = (Math.Tanh(c * 1.5) * .55 + whoosh + sway) * fade;
             double right = (Math.Tanh(c * 1.5) * .55 + whoosh - sway) * fade;
             data[i * 2] = (float)left; data[i * 2 + 1] = (float)right;

@@ -405,7 +405,7 @@ namespace PeltaRio
     }
 
     [HarmonyPatch(typeof(CharacterStatModifiers), "GetSlow")]
-    internal static class NukeWindupSlow
+    internal static class DebuffSlow
     {
         private static void Postfix(CharacterStatModifiers __instance, ref float __result)
         {

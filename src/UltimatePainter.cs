@@ -588,7 +588,7 @@ namespace PeltaRio
 		internal static void RainCard(ArtMesh m, float w, float h, float time, bool upgraded)
 		{
 			m.Clear(); m.Space(0f, 0f, h, h);
-			float time2 = time % 3f;
+			float phase = time % 3f;
 			float hw = w / h;
 			Pigment cloudColor = upgraded ? new Pigment(0.25f, 0.09f, 0.07f, 1f) : new Pigment(0.12f, 0.19f, 0.21f, 1f);
 			Pigment rainColor = upgraded ? Red : Gold;
@@ -601,7 +601,7 @@ namespace PeltaRio
 			}
 			for (int i = 0; i < 3; i++)
 			{
-				float t = time2 - i * .16f, size = i == 1 ? 0.24f : 0.16f;
+				float t = phase - i * .16f, size = i == 1 ? 0.24f : 0.16f;
 				float y = 0.34f - UMath.Smooth((t + 0.12f) / 1.8f) * 1.17f;
 				float x = -hw * 0.34f + i * hw * 0.34f;
 				if (y > -0.75f)
@@ -616,25 +616,25 @@ namespace PeltaRio
 			m.Line(-hw / 2f, .38f, hw / 2f, .21f, .008f, upgraded ? Red : Gold);
 			for (int i = 0; i < 8; i++)
 			{
-				float local = time2 - i * .11f;
+				float local = phase - i * .11f;
 				// Each of the eight small drops is drawn only during its own window of 1.15 s,
 				// staggered by 0.11 s per drop.
 				if (local < 0 || local > 1.15f) continue;
 				float x = -hw / 2f + .08f + i * (hw - .16f) / 7f, y = .62f - local * 1.1f;
 				RainBullet(m, x, y, (i % 3 == 0) ? .045f : .022f, upgraded);
 			}
-			if (time2 > 1.1f && time2 < 2.5f)
+			if (phase > 1.1f && phase < 2.5f)
 			{
-				float u = (time2 - 1.1f) / 1.4f;
+				float u = (phase - 1.1f) / 1.4f;
 				if (upgraded) RainImpact(m, hw * .25f, -.3f, u * .45f, true, .1f);
 				else for (int i = 0; i < 3; i++) m.Ring(-hw * .2f + i * .22f, -.32f, .05f + u * .1f, .005f, Gold.Alpha(1 - u), 0, UMath.Tau, 40);
 				m.Polygon(cloudColor.Alpha(1 - u), -hw / 2f, -.5f, hw / 2f, -.5f, hw / 2f, -.43f + u * .12f, -hw / 2f, -.28f - u * .1f);
 				m.Line(-hw / 2f, -.28f - u * .1f, hw / 2f, -.43f + u * .12f, .006f, rainColor.Alpha(1 - u));
 			}
-			// The wipe covers the card fully at time2 = 0, clears by 0.18, and covers it again
+			// The wipe covers the card fully at phase = 0, clears by 0.18, and covers it again
 			// from 2.5 to 3.0, so the loop wrap never shows. Taking the maximum of the two keeps
 			// whichever step is stronger.
-			float reset = Math.Max(1f - UMath.Smooth(time2 / .18f), UMath.Smooth((time2 - 2.5f) / .5f));
+			float reset = Math.Max(1f - UMath.Smooth(phase / .18f), UMath.Smooth((phase - 2.5f) / .5f));
 			m.Rect(-hw / 2f, -.5f, hw * reset, 1f, Dark);
 			m.Rect(-hw / 2f + .05f, -.46f, .12f, .008f, upgraded ? Red : Gold);
 		}
@@ -744,13 +744,13 @@ namespace PeltaRio
 			{
 				// Nine sparks sweep down the full column height and wrap through Frac. Any spark
 				// outside the band is skipped.
-				float u = UMath.Frac(i / 9f - age * .63f), tune = bottom + u * (top - bottom);
-				if (tune < minY || tune > maxY) continue;
+				float u = UMath.Frac(i / 9f - age * .63f), sparkY = bottom + u * (top - bottom);
+				if (sparkY < minY || sparkY > maxY) continue;
 				// The jitter changes twelve times a second because age is truncated to an int.
 				float jitter = x + (UMath.Noise(i * 31 + (int)(age * 12f)) - .5f) * width * .65f;
-				float lo = Math.Max(minY, tune - (top - bottom) * .035f), hi = Math.Min(maxY, tune + (top - bottom) * .04f);
-				m.Line(jitter, lo, x + width * .08f, tune, rail * .65f, Ice.Alpha(.8f)); m.Line(x + width * .08f, tune, jitter - width * .07f, hi, rail * .65f, Ice.Alpha(.8f));
-				float glow = Math.Max(minY, tune - (top - bottom) * .055f); m.Line(x + width * .32f, glow, x + width * .32f, tune, rail * 1.4f, Cyan.Alpha(.8f));
+				float lo = Math.Max(minY, sparkY - (top - bottom) * .035f), hi = Math.Min(maxY, sparkY + (top - bottom) * .04f);
+				m.Line(jitter, lo, x + width * .08f, sparkY, rail * .65f, Ice.Alpha(.8f)); m.Line(x + width * .08f, sparkY, jitter - width * .07f, hi, rail * .65f, Ice.Alpha(.8f));
+				float glow = Math.Max(minY, sparkY - (top - bottom) * .055f); m.Line(x + width * .32f, glow, x + width * .32f, sparkY, rail * 1.4f, Cyan.Alpha(.8f));
 			}
 			// The cap sits on the band's lower edge until age 1 and on the upper edge after that.
 			float capY = age < 1f ? minY : maxY;
@@ -816,8 +816,8 @@ namespace PeltaRio
 				{
 					// The red channel drives all three new channels, so brightness carries over.
 					// Orange becomes (0.72, 0.25, 1). Alpha is kept unchanged.
-					float pulse = c.R;
-					v.Color = new Pigment(pulse * .72f, pulse * .25f, pulse, c.A);
+					float brightness = c.R;
+					v.Color = new Pigment(brightness * .72f, brightness * .25f, brightness, c.A);
 					mesh.Vertices[i] = v;
 				}
 			}

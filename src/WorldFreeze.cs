@@ -160,9 +160,9 @@ static class WorldFreeze
         {
             if (player == null || player == Owner.Data.player || player.data.view == null ||
                 !player.data.view.IsMine) continue;
-            bool watching = player.data.playerActions != null &&
+            bool blockPressed = player.data.playerActions != null &&
                 (player.data.playerActions.Block.IsPressed || player.data.playerActions.Block.WasPressed);
-            if (watching)
+            if (blockPressed)
             {
                 Buffer(player.playerID);
                 // Block requests are throttled to one per 0.08 s of real time, while the intent
