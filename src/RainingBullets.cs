@@ -110,14 +110,14 @@ namespace PeltaRio
             if (source.volume > .0001f && !source.isPlaying) source.Play(); else if (source.volume <= .0001f && source.isPlaying) source.Stop();
         }
     }
-    public static class RainDamageOverTimeAdapters { public static readonly System.Collections.Generic.List<System.Func<Gun, global::Player, float>> Providers = new System.Collections.Generic.List<System.Func<Gun, global::Player, float>>(); }
+    public static class RainDamageOverTimeAdapters { public static readonly List<Func<Gun, Player, float>> Providers = new List<Func<Gun, Player, float>>(); }
     internal static class RainDotProfile
     {
-        internal static bool Has(global::Player p, string type)
+        internal static bool Has(Player p, string type)
         {
             return p != null && p.data.currentCards.Any(c => c != null && c.GetComponents<Component>().Any(x => x != null && x.GetType().FullName == type));
         }
-        internal static float Read(Gun gun, global::Player owner)
+        internal static float Read(Gun gun, Player owner)
         {
             float duration = 0f;
             // Damage-over-time duration is the longest poison time found on the projectile prefab
@@ -146,7 +146,7 @@ namespace PeltaRio
             .Where(a => a.GetName().Name == "TelvaTro").Select(a => a.GetType("TelvaTro.VoidWorldStatus", false)).FirstOrDefault(t => t != null);
         static readonly MethodInfo MarkedMethod = StatusType == null ? null : AccessTools.Method(StatusType, "MarkedBy");
         static readonly PropertyInfo ImmuneProperty = StatusType == null ? null : AccessTools.Property(StatusType, "Immune");
-        internal static bool HunterMarked(CharacterData target, global::Player owner)
+        internal static bool HunterMarked(CharacterData target, Player owner)
         {
             if (!Has(owner, "TelvaTro.VoidHunter")) return false;
             var status = StatusType == null ? null : target.GetComponent(StatusType);

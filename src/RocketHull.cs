@@ -80,7 +80,7 @@ namespace PeltaRio
     public sealed class RocketContactConsumed : MonoBehaviour { }
 
     // Filter rocket hull colliders out of the Physics2D results that PlayerCollision treats as platforms.
-    [HarmonyLib.HarmonyPatch(typeof(PlayerCollision), "FixedUpdate")]
+    [HarmonyPatch(typeof(PlayerCollision), "FixedUpdate")]
     internal static class RocketsAreNotPlatforms
     {
         /// <summary>
@@ -88,16 +88,16 @@ namespace PeltaRio
         /// PlayerCollision.FixedUpdate so players cannot stand on missiles.
         /// </summary>
         internal static RaycastHit2D[] Filter(RaycastHit2D[] hits) => hits.Where(h => h.collider == null || h.collider.GetComponentInParent<RocketHull>() == null).ToArray();
-        private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> code)
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
-            foreach (HarmonyLib.CodeInstruction instruction in code)
+            foreach (CodeInstruction instruction in code)
             {
                 yield return instruction;
                 // Inserts Filter right after each Physics2D call that returns a RaycastHit2D[], so
                 // the array is replaced on the stack.
                 if (instruction.opcode == System.Reflection.Emit.OpCodes.Call || instruction.opcode == System.Reflection.Emit.OpCodes.Callvirt)
                     if (instruction.operand is MethodInfo method && method.DeclaringType == typeof(Physics2D) && method.ReturnType == typeof(RaycastHit2D[]))
-                        yield return HarmonyLib.CodeInstruction.Call(typeof(RocketsAreNotPlatforms), nameof(Filter));
+                        yield return CodeInstruction.Call(typeof(RocketsAreNotPlatforms), nameof(Filter));
             }
         }
     }

@@ -311,8 +311,8 @@ namespace PeltaRio
             new System.Collections.Generic.Dictionary<UltimateController, InvisiblePresentation>();
         readonly System.Collections.Generic.Dictionary<Renderer, bool> renderers =
             new System.Collections.Generic.Dictionary<Renderer, bool>();
-        readonly System.Collections.Generic.Dictionary<UnityEngine.UI.Graphic, bool> graphics =
-            new System.Collections.Generic.Dictionary<UnityEngine.UI.Graphic, bool>();
+        readonly System.Collections.Generic.Dictionary<Graphic, bool> graphics =
+            new System.Collections.Generic.Dictionary<Graphic, bool>();
 
         internal static void Apply(UltimateController c)
         {
@@ -366,7 +366,7 @@ namespace PeltaRio
                 }
                 renderer.enabled = false;
             }
-            foreach (UnityEngine.UI.Graphic graphic in root.GetComponentsInChildren<UnityEngine.UI.Graphic>(true))
+            foreach (Graphic graphic in root.GetComponentsInChildren<Graphic>(true))
             {
                 if (graphic.GetComponentInParent<ProjectileHit>() != null)
                 {

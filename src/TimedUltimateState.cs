@@ -299,8 +299,8 @@ namespace PeltaRio
         /// Reroutes every bullet-impulse call in RPCA_DoHit through Apply so frozen or fortified
         /// players are not pushed. The damage itself is untouched.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> code)
+        private static IEnumerable<CodeInstruction> Transpiler(
+            IEnumerable<CodeInstruction> code)
         {
             foreach (CodeInstruction instruction in code)
             {
@@ -364,7 +364,7 @@ namespace PeltaRio
     [HarmonyPatch]
     internal static class TimedBlockRoutines
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(Block), "IDoBlock");
             yield return AccessTools.Method(typeof(Block), "DelayBlock");

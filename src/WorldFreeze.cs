@@ -60,7 +60,7 @@ static class WorldFreeze
         : RunningScale <= 0.001f ? 0f
         : UnityEngine.Time.unscaledDeltaTime;
 
-    private static readonly System.Collections.Generic.Dictionary<int, float> blockIntent = new();
+    private static readonly Dictionary<int, float> blockIntent = new();
 
     internal static void Begin(UltimateController c)
     {
@@ -249,10 +249,10 @@ static class WorldFreeze
     /// </summary>
     internal static void SetResumeBlocks(int[] players) => resumeBlocks = players ?? new int[0];
 
-    private static readonly System.Collections.Generic.List<FixedActor> fixedActors = new();
-    private static readonly System.Collections.Generic.Dictionary<Rigidbody2D, RigidbodyInterpolation2D> heldInterpolation = new();
-    private static readonly System.Collections.Generic.Dictionary<Animator, AnimatorUpdateMode> animators = new();
-    private static readonly System.Collections.Generic.List<Damage> damage = new();
+    private static readonly List<FixedActor> fixedActors = new();
+    private static readonly Dictionary<Rigidbody2D, RigidbodyInterpolation2D> heldInterpolation = new();
+    private static readonly Dictionary<Animator, AnimatorUpdateMode> animators = new();
+    private static readonly List<Damage> damage = new();
     private sealed class FixedActor { internal MonoBehaviour Component; internal MethodInfo Method; internal int Order; }
     internal struct Clock : IDisposable
     {
