@@ -26,7 +26,7 @@ public sealed class ArsenalPresentation : MaskableGraphic
 		// Scale never drops below 0.6 of the body scale before the 0.72 factor, e.g. a 0.4 body
 		// still gives 0.432.
 		float s=Mathf.Max(.6f,c.Data.transform.localScale.x)*.72f;
-		Vector2 grip=c.Data.hand!=null?(Vector2)c.Data.hand.position:(Vector2)c.Data.transform.position;
+		Vector2 grip=c.Data.hand!=null?c.Data.hand.position:c.Data.transform.position;
 		return new(){Grip=grip,Aim=aim,Up=up,Scale=s,
 			Muzzle=grip+aim*(c.Arsenal.Rocket?1.17f:1.51f)*s+up*.15f*s};
 	}

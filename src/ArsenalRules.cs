@@ -145,7 +145,7 @@ internal sealed class ArsenalState
         if (!Active) { if (c.Data.playerActions == null || !c.Data.playerActions.Fire.IsPressed) AwaitingFireRelease = false; return; }
         bool held = !WorldFreeze.Frozen(c.Data) && c.AliveInBattle && !c.Data.isStunned && !c.Data.isSilenced &&
             !GameManager.lockInput && c.Data.playerActions != null && c.Data.playerActions.Fire.IsPressed;
-        Vector2 aim = (Vector2)c.Data.input.aimDirection;
+        Vector2 aim = c.Data.input.aimDirection;
         if (c.Data.playerActions != null && c.Data.playerActions.Device == null)
         {
             var camera = MainCam.instance != null ? MainCam.instance.cam : Camera.main;

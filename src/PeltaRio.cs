@@ -194,7 +194,7 @@ namespace PeltaRio
                 Rect b = RainBarrage.ScreenBounds();
                 if (device == null) {
                     Camera cam = MainCam.instance != null ? MainCam.instance.cam : Camera.main;
-                    if (cam != null) TargetPoint = (Vector2)cam.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, -cam.transform.position.z));
+                    if (cam != null) TargetPoint = cam.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, -cam.transform.position.z));
                 } else TargetPoint += new Vector2(device.GetControl(InputControlType.RightStickX).Value, device.GetControl(InputControlType.RightStickY).Value) * b.width * 0.45f * Time.unscaledDeltaTime;
                 // The target is always clamped inside the playable screen bounds.
                 TargetPoint = new Vector2(Mathf.Clamp(TargetPoint.x, b.xMin, b.xMax), Mathf.Clamp(TargetPoint.y, b.yMin, b.yMax));
@@ -357,7 +357,7 @@ namespace PeltaRio
                 if (data == owner || (data != null && (data.dead || !data.isPlaying))) continue;
                 // Players are measured from their centre. Other objects are measured from their
                 // nearest point to the blast.
-                Vector2 victimPosition = data != null ? (Vector2)data.transform.position : (Vector2)collider.bounds.ClosestPoint(centre);
+                Vector2 victimPosition = data != null ? data.transform.position : collider.bounds.ClosestPoint(centre);
                 float distance = Vector2.Distance(victimPosition, centre);
                 float damage = UltimateRules.BlastDamage(magazineDamage, distance, radius);
                 if (damage <= 0f) continue;

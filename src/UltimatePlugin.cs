@@ -348,7 +348,7 @@ namespace PeltaRio
                 Sync(c); return;
             }
 
-            Vector2 center = (Vector2)c.Data.transform.position;
+            Vector2 center = c.Data.transform.position;
             int blastSeed = c.Data.player.playerID * 31991 + c.State.CastSequence * 7919 + Epoch * 17;
             NukeWorldEffect.Explode(c, center, c.BlastRadius, blastSeed, 0f);
             Send(3, c.Data.player.playerID, c.State.CastSequence, center.x, center.y, c.BlastRadius, blastSeed, PhotonNetwork.ServerTimestamp);
